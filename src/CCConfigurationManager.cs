@@ -118,14 +118,14 @@ namespace CALBEREL.Atlas.TeamDesk
                     {
                         // Ticket uses only the Spell language and no other usage uses Spell, so
                         // Ticket is skipped here and loaded once after the loops.
-                        if (soundUsage == ATCallCenterSoundUsage.NotSet || ATCallCenterSoundUsage.Ticket == soundUsage)
+                        if (soundUsage == ATCallCenterSoundUsage.Unknown || ATCallCenterSoundUsage.Ticket == soundUsage)
                         {
                             continue;
                         }
 
                         foreach (ATCallCenterSoundLanguage language in Enum.GetValues(typeof(ATCallCenterSoundLanguage)))
                         {
-                            if (language == ATCallCenterSoundLanguage.NotSet ||
+                            if (language == ATCallCenterSoundLanguage.Unknown ||
                                 ATCallCenterSoundLanguage.Spell == language)
                             {
                                 continue;
@@ -321,7 +321,7 @@ namespace CALBEREL.Atlas.TeamDesk
                 List<CCConfigurationQueue> queuesChanged = new List<CCConfigurationQueue>();
                 List<CCConfigurationQueue> queuesRemoved = new List<CCConfigurationQueue>();
 
-                foreach (CCMDbContainer dbContainer in DbQueryManager.GetContainersFromDb(false, false, true))
+                foreach (CCMDbContainer dbContainer in DbQueryManager.GetContainersFromDb(false, false, false))
                 {
                     CCMDbContainerUser dbContainerUser = DbQueryManager.GetContainerUserFromDbById(dbContainer.ID, a_userId);
                     if (dbContainerUser != null)
@@ -617,7 +617,7 @@ namespace CALBEREL.Atlas.TeamDesk
                             {
                                 if (!configurationSoundBase.ID.Equals(Guid.Empty))
                                 {
-                                    CCMDbQueueSound dbQueueSound = new CCMDbQueueSound(configurationSoundBase.ID, configurationQueue.ID, configurationSoundBase.SoundUsage);
+                                    CCMDbQueueSound dbQueueSound = new CCMDbQueueSound(configurationSoundBase.ID, configurationQueue.ID, (SoundUsage)configurationSoundBase.SoundUsage);
                                     try
                                     {
                                         dbAccessTransactional.AddOrUpdateQueueSound(dbQueueSound);
@@ -687,7 +687,7 @@ namespace CALBEREL.Atlas.TeamDesk
                                     else if (configurationAgent != null)
                                     {
                                         CCMDbQueueAgent dbQueueAgent = dbAccessTransactional.GetQueueAgent(dbContainer.ID, configurationAgent.ID, dbQueue.ID);
-                                        Guard.Against.NullObjectWithArgumentOutOfRangeException(dbQueueAgent, nameof(CCMDbQueueAgent.ID));
+                                        Guard.Against.NullObjectWithArgumentOutOfRangeException(dbQueueAgent, nameof(CCMDbQueueAgent.UserID));
 
                                         if (CheckIfAgentWasChanged(configurationAgent, extension, ref dbQueueAgent))
                                         {
@@ -785,7 +785,7 @@ namespace CALBEREL.Atlas.TeamDesk
                                 else
                                 {
                                     CCMDbOperationExclusion dbOperationExclusion = dbAccessTransactional.GetQueueOperationExclusion(dbQueue.ID, scheduledExclusion.ID);
-                                    Guard.Against.NullObjectWithArgumentOutOfRangeException(dbOperationExclusion, nameof(CCMDbOperationExclusion.ID));
+                                    Guard.Against.NullObjectWithArgumentOutOfRangeException(dbOperationExclusion, nameof(CCMDbOperationExclusion.OperationExclusionID));
 
                                     if (!configurationQueue.ScheduledExclusionsSoundMap.TryGetValue(scheduledExclusion.ID, out Guid soundId))
                                     {
@@ -841,7 +841,7 @@ namespace CALBEREL.Atlas.TeamDesk
                                     if (!dbQueue.Sounds.Exists(x => x.SoundID.Equals(configurationSoundBase.ID)))
                                     {
                                         CCMDbQueueSound dbQueueSound = new CCMDbQueueSound(configurationSoundBase.ID,
-                                            configurationQueue.ID, configurationSoundBase.SoundUsage);
+                                            configurationQueue.ID, (SoundUsage)configurationSoundBase.SoundUsage);
 
                                         try
                                         {
@@ -860,8 +860,8 @@ namespace CALBEREL.Atlas.TeamDesk
                                     {
                                         // case 2 - existing sound association
                                         CCMDbQueueSound dbQueueSound = dbAccessTransactional.GetQueueSound(dbQueue.ID,
-                                            configurationSoundBase.ID, configurationSoundBase.SoundUsage);
-                                        Guard.Against.NullObjectWithArgumentOutOfRangeException(dbQueueSound, nameof(CCMDbQueueSound.ID));
+                                            configurationSoundBase.ID, (SoundUsage)configurationSoundBase.SoundUsage);
+                                        Guard.Against.NullObjectWithArgumentOutOfRangeException(dbQueueSound, nameof(CCMDbQueueSound.SoundID));
                                     }
                                 }
                             }
@@ -1053,7 +1053,7 @@ namespace CALBEREL.Atlas.TeamDesk
             Guard.Against.EmptyGuid(a_soundId, nameof(a_soundId));
 
             // Error case: Default sounds cannot be removed by a user
-            if (CCMapper.Check4DefaultSound(a_soundId) != ATCallCenterSoundLanguage.NotSet)
+            if (CCMapper.Check4DefaultSound(a_soundId) != ATCallCenterSoundLanguage.Unknown)
             {
                 throw new InvalidOperationException(nameof(a_soundId));
             }
@@ -1253,7 +1253,7 @@ namespace CALBEREL.Atlas.TeamDesk
         {
             lock (m_lock)
             {
-                // File name example: language DeDe and usage Ticket give "DeDedefaultTicket.wav"
+                // File name example: language German and usage MainWelcome give "GermandefaultMainWelcome.wav"
                 // in the Callcenter folder under the application base directory.
                 string fileName = a_soundLanguage + "default" + a_soundUsage + ".wav";
 
@@ -1758,7 +1758,7 @@ namespace CALBEREL.Atlas.TeamDesk
             if ((int)a_dbQueue.Strategy != (int)a_configurationQueue.DistributionStrategy)
             {
                 queueWasChanged = true;
-                a_dbQueue.Strategy = a_configurationQueue.DistributionStrategy;
+                a_dbQueue.Strategy = (Strategy)a_configurationQueue.DistributionStrategy;
 
                 if ((int)a_dbQueue.Strategy == (int)ATCallCenterQueueStrategy.CircularRingingAllInLevel)
                 {
@@ -1773,7 +1773,7 @@ namespace CALBEREL.Atlas.TeamDesk
             if ((int)a_dbQueue.PostProcessingTime != (int)a_configurationQueue.PostProcessingTime)
             {
                 queueWasChanged = true;
-                a_dbQueue.PostProcessingTime = a_configurationQueue.PostProcessingTime;
+                a_dbQueue.PostProcessingTime = (PostProcessingTime)a_configurationQueue.PostProcessingTime;
             }
             if (a_dbQueue.ContainerUserAsAgent != a_configurationQueue.ContainerUserAsAgent)
             {
@@ -1838,7 +1838,7 @@ namespace CALBEREL.Atlas.TeamDesk
             if ((int)a_dbQueue.JournalDetails != (int)a_configurationQueue.JournalDetails)
             {
                 queueWasChanged = true;
-                a_dbQueue.JournalDetails = a_configurationQueue.JournalDetails;
+                a_dbQueue.JournalDetails = (JournalDetails)a_configurationQueue.JournalDetails;
             }
             if (a_dbQueue.ForwardingInsideBusinessActive != a_configurationQueue.ForwardingInsideBusinessActive)
             {
@@ -1981,8 +1981,8 @@ namespace CALBEREL.Atlas.TeamDesk
 
                     dbQueueWasUpdated = true;
                     Guid soundId =
-                        CCMapper.GetDefaultSoundID(ATCallCenterSoundLanguage.DeDe,
-                            a_dbSound.SoundUsage);
+                        CCMapper.GetDefaultSoundID(ATCallCenterSoundLanguage.German,
+                            (ATCallCenterSoundUsage)a_dbSound.SoundUsage);
                     CCMDbOperationExclusion tmpDbOperationExclusion =
                         new CCMDbOperationExclusion(a_dbQueue.ID, dbOperationExclusion.OperationExclusionID)
                         {
@@ -2012,7 +2012,7 @@ namespace CALBEREL.Atlas.TeamDesk
                 Description = a_configurationSound.Description,
                 Content = a_content,
                 ChangeDateUTC = a_configurationSound.ChangeDateUTC,
-                SoundUsage = a_configurationSound.SoundUsage
+                SoundUsage = (SoundUsage)a_configurationSound.SoundUsage
             };
         }
         private CCMDbGlobalSetting InitializeCCMDbGlobalSetting(CCConfigurationGlobalSetting a_configurationGlobalSetting)
@@ -2122,9 +2122,9 @@ namespace CALBEREL.Atlas.TeamDesk
             CCMDbQueue dbQueue = new CCMDbQueue(a_configurationQueue.Name, a_configurationQueue.ID, a_dbContainer.ID)
             {
                 Description = a_configurationQueue.Description,
-                Strategy = a_configurationQueue.DistributionStrategy,
+                Strategy = (Strategy)a_configurationQueue.DistributionStrategy,
                 NotificationRecipients = a_configurationQueue.NotificationRecipients,
-                PostProcessingTime = a_configurationQueue.PostProcessingTime,
+                PostProcessingTime = (PostProcessingTime)a_configurationQueue.PostProcessingTime,
                 ContainerUserAsAgent = a_configurationQueue.ContainerUserAsAgent,
                 CnoServiceGuid = a_configurationQueue.CnoServiceGuid,
                 AnnouncementFrequency = a_configurationQueue.AnnouncementFrequency,
@@ -2149,7 +2149,7 @@ namespace CALBEREL.Atlas.TeamDesk
                 AgentBusy = a_configurationQueue.AgentBusy,
                 AgentNoAnswer = a_configurationQueue.AgentNoAnswer,
                 AgentRejectTheCall = a_configurationQueue.AgentRejectTheCall,
-                JournalDetails = a_configurationQueue.JournalDetails
+                JournalDetails = (JournalDetails)a_configurationQueue.JournalDetails
             };
 
             if (!a_configurationQueue.Extensions.IsEmpty)

@@ -51,7 +51,7 @@ namespace CALBEREL.Atlas.TeamDesk.Configuration
                 CCMDbQueue dbQueue = CCMDbAccess.Instance.GetQueue(a_queueId, false);
                 if (dbQueue == null)
                     throw new ApplicationException($"Queue {a_queueId} does not exist!");
-                dbQueue.Strategy = a_strategy;
+                dbQueue.Strategy = (Strategy)a_strategy;
                 CCMDbAccess.Instance.AddOrUpdateQueue(dbQueue, "module");
             }
             catch (Exception e)

@@ -141,13 +141,13 @@ namespace CALBEREL.Atlas.TeamDesk.Configuration
         {
             var lst = new List<CCConfigurationSoundBase>();
 
-            if (ATCallCenterSoundUsage.Welcome != a_enumSoundUsage
-                 && ATCallCenterSoundUsage.Waiting != a_enumSoundUsage)
+            if (ATCallCenterSoundUsage.MainWelcome != a_enumSoundUsage
+                 && ATCallCenterSoundUsage.Ringin != a_enumSoundUsage)
             {
                 // Add NO-SOUND
                 CCConfigurationSoundBase noSound
                     = new CCConfigurationSoundBase(CCMapper.Sounds.Single(s => s.Language == ATCallCenterSoundLanguage.Unknown
-                                                                        && s.Usage == ATCallCenterSoundUsage.NotConfigured)
+                                                                        && s.Usage == ATCallCenterSoundUsage.Unknown)
                                                              .SoundId)
                     {
                         FileName = "-",
@@ -159,12 +159,12 @@ namespace CALBEREL.Atlas.TeamDesk.Configuration
                 lst.Add(noSound);
             }
 
-            if (ATCallCenterSoundUsage.Waiting == a_enumSoundUsage)
+            if (ATCallCenterSoundUsage.Ringin == a_enumSoundUsage)
             {
                 // Add default music
                 CCConfigurationSoundBase defaultMusic
                     = new CCConfigurationSoundBase(CCMapper.Sounds.Single(s => s.Language == ATCallCenterSoundLanguage.Unknown
-                                                                    && s.Usage == ATCallCenterSoundUsage.NotConfigured)
+                                                                    && s.Usage == ATCallCenterSoundUsage.Unknown)
                                                             .SoundId)
                     {
                         FileName = "-",
@@ -210,7 +210,7 @@ namespace CALBEREL.Atlas.TeamDesk.Configuration
                                           Content = dbSound.Content,
                                           FileName = dbSound.FileName,
                                           Description = dbSound.Description,
-                                          SoundUsage = dbSound.SoundUsage,
+                                          SoundUsage = (ATCallCenterSoundUsage)dbSound.SoundUsage,
                                           SoundLanguage = CCMapper.Check4DefaultSound(dbSound.ID),
                                           ChangeDateUTC = dbSound.ChangeDateUTC
                                       };
@@ -294,7 +294,7 @@ namespace CALBEREL.Atlas.TeamDesk.Configuration
         /// </summary>
         private string GetSoundDescription(CCMDbSound a_dbSound, ATCallCenterSoundLanguage a_soundLanguage)
         {
-            if (ATCallCenterSoundLanguage.CallCenter == a_soundLanguage
+            if (ATCallCenterSoundLanguage.English == a_soundLanguage
                  && SoundUsage.Waiting == a_dbSound.SoundUsage)
             {
                 return ATCallCenterResXHelperSrv.GetSoundRingbackString();

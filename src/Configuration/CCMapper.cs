@@ -18,7 +18,7 @@ namespace CALBEREL.Atlas.TeamDesk.Configuration {
         /// Maps only container data, users and queue info with agents. Extensions, sounds,
         /// schedules and forwardings are left to CCMDbContainerToConfigurationContainer.
         /// </summary>
-        internal static CCConfigurationContainerBase CCMDbContainerToConfigurationContainerBase(CCMDbContainer a_dbContainer) {
+        internal static CCConfigurationContainerBase CCMDbContainerToConfigurationContainerBase(this CCMDbContainer a_dbContainer) {
             Guard.Against.NullObjectWithArgumentNullException(a_dbContainer, nameof(a_dbContainer));
 
             var result = new CCConfigurationContainerBase(a_dbContainer.ID) {
@@ -46,7 +46,7 @@ namespace CALBEREL.Atlas.TeamDesk.Configuration {
                 // The queue info carries the container ID and name, so it can be used without the
                 // container.
                 var configQueue = new CCConfigurationQueueBase(queue.ID, queue.Name, queue.Description, result.ID, result.Name,
-                    queue.Strategy);
+                    (ATCallCenterQueueStrategy)queue.Strategy);
                 
                 foreach (var queueAgent in queue.Agents) {
                     var queueAgentConfig = CCMDbQueueAgentToConfigurationAgent(queueAgent);
@@ -85,7 +85,7 @@ namespace CALBEREL.Atlas.TeamDesk.Configuration {
         /// logged and swallowed. The caller then gets the instance built with a null log, which has
         /// none of this queue's days or exclusions.
         /// </summary>
-        internal static IATScheduledWeekConfig CCMDbQueueToScheduledWeek(CCMDbQueue a_dbQueue) {
+        internal static IATScheduledWeekConfig CCMDbQueueToScheduledWeek(this CCMDbQueue a_dbQueue) {
             Guard.Against.NullObjectWithArgumentNullException(a_dbQueue, nameof(a_dbQueue));
             try {
                 var result = ATScheduledWeekConfigFactory.GetAnInstance(Log.Config);
@@ -134,7 +134,7 @@ namespace CALBEREL.Atlas.TeamDesk.Configuration {
             return ATScheduledWeekConfigFactory.GetAnInstance(null);
         }
 
-        internal static CCConfigurationUser CCMDbContainerUserToConfigurationUser(CCMDbContainerUser a_dbContainerUser) {
+        internal static CCConfigurationUser CCMDbContainerUserToConfigurationUser(this CCMDbContainerUser a_dbContainerUser) {
             Guard.Against.NullObjectWithArgumentNullException(a_dbContainerUser, nameof(a_dbContainerUser));
             var result = new CCConfigurationUser(a_dbContainerUser.ID) {
                 HasSupervisorRole = a_dbContainerUser.HasSupervisorRole,
@@ -362,15 +362,16 @@ namespace CALBEREL.Atlas.TeamDesk.Configuration {
                 return ATCallCenterSoundLanguage.Unknown;
         }
 
-        internal static CCConfigurationQueue CCMDbQueueToConfigurationQueue(CCMDbQueue a_dbQueue, String
+        internal static CCConfigurationQueue CCMDbQueueToConfigurationQueue(this CCMDbQueue a_dbQueue, String
                                                                                 a_containerName) {
             Guard.Against.NullObjectWithArgumentNullException(a_dbQueue, nameof(a_dbQueue));
             
             var result = new CCConfigurationQueue(a_dbQueue.ID, a_dbQueue.Name, a_dbQueue.Description, a_dbQueue.ContainerID, a_containerName) {
-                DistributionStrategy = a_dbQueue.Strategy,
+                DistributionStrategy = (ATCallCenterQueueStrategy)a_dbQueue.Strategy,
                 NotificationRecipients = a_dbQueue.NotificationRecipients,
-                PostProcessingTime = a_dbQueue.PostProcessingTime,
+                PostProcessingTime = (ATCallCenterPostProcessingTime)a_dbQueue.PostProcessingTime,
                 ContainerUserAsAgent = a_dbQueue.ContainerUserAsAgent,
+                CnoServiceGuid = a_dbQueue.CnoServiceGuid,
                 AnnouncementFrequency = a_dbQueue.AnnouncementFrequency,
                 MaxWaitTime = a_dbQueue.MaxWaitTime,
                 TierRuleWaitSeconds = a_dbQueue.TierRuleWaitSeconds,
@@ -388,12 +389,12 @@ namespace CALBEREL.Atlas.TeamDesk.Configuration {
                 KPIAvailableAgent = a_dbQueue.KPIAvailableAgent,
                 MaxWaitTimeNoAgent = a_dbQueue.MaxWaitTimeNoAgent,
                 MaxWaitTimeNoAgentTimeReached = a_dbQueue.MaxWaitTimeNoAgentTimeReached,
-                MaxMissedCalls = a_dbQueue.Strategy == ATCallCenterDistributionStrategy.LongestInactArea ? 0 : a_dbQueue.MaxMissedCalls,
+                MaxMissedCalls = (int)a_dbQueue.Strategy == (int)ATCallCenterQueueStrategy.CircularRingingAllInLevel ? 0 : a_dbQueue.MaxMissedCalls,
                 AgentCallTimeout = a_dbQueue.AgentCallTimeout,
                 AgentBusy = a_dbQueue.AgentBusy,
                 AgentNoAnswer = a_dbQueue.AgentNoAnswer,
                 AgentRejectTheCall = a_dbQueue.AgentRejectTheCall,
-                JournalDetails = a_dbQueue.JournalDetails
+                JournalDetails = (CCConfigurationQueueJournalDetails)a_dbQueue.JournalDetails
             };
 
             if (!String.IsNullOrWhiteSpace(a_dbQueue.Extensions)) {
@@ -417,7 +418,7 @@ namespace CALBEREL.Atlas.TeamDesk.Configuration {
                 var configSound = new CCConfigurationSoundBase(sound.SoundID) {
                     FileName = sound.DbSound.FileName,
                     Description = sound.DbSound.Description,
-                    SoundUsage = sound.Usage,
+                    SoundUsage = (ATCallCenterSoundUsage)sound.Usage,
                     SoundLanguage = Check4DefaultSound(sound.SoundID)
                 };
                 result.AddSound(configSound);
@@ -450,7 +451,7 @@ namespace CALBEREL.Atlas.TeamDesk.Configuration {
         /// and fully mapped queues. Every queue is walked twice, once here and once in the base
         /// mapping.
         /// </summary>
-        internal static CCConfigurationContainer CCMDbContainerToConfigurationContainer(CCMDbContainer a_dbContainer) {
+        internal static CCConfigurationContainer CCMDbContainerToConfigurationContainer(this CCMDbContainer a_dbContainer) {
             Guard.Against.NullObjectWithArgumentNullException(a_dbContainer, nameof(a_dbContainer));
 
             var result = new CCConfigurationContainer(CCMDbContainerToConfigurationContainerBase(a_dbContainer));
@@ -477,7 +478,7 @@ namespace CALBEREL.Atlas.TeamDesk.Configuration {
         /// <summary>
         /// The setting is copied as ID, name and raw value. The value is not interpreted here.
         /// </summary>
-        internal static CCConfigurationGlobalSetting CCMDbGlobalSettingToConfigurationGlobalSetting(CCMDbGlobalSetting a_dbGlobalSetting) {
+        internal static CCConfigurationGlobalSetting CCMDbGlobalSettingToConfigurationGlobalSetting(this CCMDbGlobalSetting a_dbGlobalSetting) {
             Guard.Against.NullObjectWithArgumentNullException(a_dbGlobalSetting, nameof(a_dbGlobalSetting));
 
             return new CCConfigurationGlobalSetting(a_dbGlobalSetting.SettingID, a_dbGlobalSetting.SettingName,

@@ -1237,9 +1237,9 @@ namespace CALBEREL.Atlas.TeamDesk.Database
             {
                 throw new ArgumentNullException("a_soundID");
             }
-            // None is rejected as a usage. Any other value, even one the enum does not define,
+            // Unknown (no usage) is rejected. Any other value, even one the enum does not define,
             // passes this check.
-            if (a_usage == SoundUsage.None)
+            if (a_usage == SoundUsage.Unknown)
             {
                 throw new ArgumentOutOfRangeException("a_usage");
             }

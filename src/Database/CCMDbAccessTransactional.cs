@@ -20,7 +20,7 @@ namespace CALBEREL.Atlas.TeamDesk.Database
     private readonly object m_lock = new object();
     private bool m_disposed;
     private ATDataConnection m_connection;
-    private SqlTransaction m_transaction;
+    private DbTransaction m_transaction;
 
     /// <summary>
     /// The finalizer still releases the connection but skips GC.SuppressFinalize.
@@ -585,6 +585,21 @@ namespace CALBEREL.Atlas.TeamDesk.Database
         using (CCMDbContext db = CreateTransactionalDbContext())
         {
           AddOrUpdateOperationExclusion(db, a_dbOperationExclusion);
+        }
+      }
+    }
+
+    public override void AddOrUpdateGlobalSetting(CCMDbGlobalSetting a_dbGlobalSetting)
+    {
+      lock (m_lock)
+      {
+        if (m_disposed)
+        {
+          throw new InvalidOperationException("Disposed");
+        }
+        using (CCMDbContext db = CreateTransactionalDbContext())
+        {
+          AddOrUpdateGlobalSetting(db, a_dbGlobalSetting);
         }
       }
     }

@@ -6,20 +6,20 @@ namespace CALBEREL.Atlas.TeamDesk.Database
 		/// Each member takes its number from ATCallCenterSoundUsage, so casting between the two
 		/// enums keeps the meaning. A new member needs a matching ATCallCenterSoundUsage value.
 		/// </summary>
-		Unknown         = ATCallCenterSoundUsage.ATCallCenterQueueSoundUsage_Unknown,
-		Greeting        = ATCallCenterSoundUsage.ATCallCenterQueueSoundUsage_Greeting,
-		Waiting         = ATCallCenterSoundUsage.ATCallCenterQueueSoundUsage_Waiting,
-		Jingle          = ATCallCenterSoundUsage.ATCallCenterQueueSoundUsage_Jingle,
-		Fallback        = ATCallCenterSoundUsage.ATCallCenterQueueSoundUsage_Fallback,
-		Exit            = ATCallCenterSoundUsage.ATCallCenterQueueSoundUsage_Exit,
-        Exclusion       = ATCallCenterSoundUsage.ATCallCenterQueueSoundUsage_Exclusion,
+		Unknown         = ATCallCenterSoundUsage.Unknown,
+		Greeting        = ATCallCenterSoundUsage.MainWelcome,
+		Waiting         = ATCallCenterSoundUsage.Ringin,
+		Jingle          = ATCallCenterSoundUsage.SupAnnouncement,
+		Fallback        = ATCallCenterSoundUsage.Secondary,
+		Exit            = ATCallCenterSoundUsage.Main,
+        Exclusion       = ATCallCenterSoundUsage.Post,
         // New TelCom sound usages that are not appropriate for pack and playing in queues
-        InBusiness      = ATCallCenterSoundUsage.ATCallCenterQueueSoundUsage_InBusiness,
+        InBusiness      = ATCallCenterSoundUsage.Ringout,
         /// <summary>
         /// Redirect and InBusiness still mirror ATCallCenterSoundUsage even though queues do not
         /// play them.
         /// </summary>
-        Redirect        = ATCallCenterSoundUsage.ATCallCenterQueueSoundUsage_Redirect
+        Redirect        = ATCallCenterSoundUsage.Hold
 
     }
 }

@@ -3,12 +3,11 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using CALBEREL.Atlas;
-using CALBEREL.Atlas.Container;
 using CALBEREL.Atlas.Events;
 using CALBEREL.Atlas.License;
 using CALBEREL.Atlas.Log;
 using CALBEREL.Atlas.Loader;
-using CALBEREL.Atlas.TeamDesk.Log;
+using static CALBEREL.Atlas.TeamDesk.Log;
 using CALBEREL.Atlas.User;
 
 namespace CALBEREL.Atlas.TeamDesk.License
