@@ -82,20 +82,17 @@ namespace CALBEREL.Atlas.Telephony.Config
     public class ATTConfigManager
     {
         private static readonly object m_gatewayLock = new object();
-        private static Dictionary<Guid, ATTPBXObjectSerial> m_gateways = new Dictionary<Guid, ATTPBXObjectSerial>();
-
-        private readonly PBXManagerImpl m_pbxManager;
+        private static readonly Dictionary<Guid, ATTPBXObjectSerial> m_gateways = new Dictionary<Guid, ATTPBXObjectSerial>();
 
         /// <summary>
-        /// With <paramref name="a_snapshot"/> true the manager answers from a copy of the gateway list
-        /// taken now; with false every query reads the current list.
+        /// The flag of the server's constructor is accepted; every query reads the current list, so
+        /// a manager kept in a static field sees gateways the host adds later.
         /// </summary>
-        public ATTConfigManager(bool a_snapshot)
+        public ATTConfigManager(bool a_unused)
         {
-            m_pbxManager = new PBXManagerImpl(a_snapshot ? Gateways : null);
         }
 
-        public IATTPBXManager PBXManager => m_pbxManager;
+        public IATTPBXManager PBXManager { get; } = new PBXManagerImpl();
 
         #region host API
 
@@ -107,49 +104,26 @@ namespace CALBEREL.Atlas.Telephony.Config
                 (a_dialInQueueIds ?? Enumerable.Empty<Guid>()).ToArray());
             lock (m_gatewayLock)
             {
-                // Copy-on-write, so snapshots and running queries keep their list.
-                m_gateways = new Dictionary<Guid, ATTPBXObjectSerial>(m_gateways) { [a_id] = serial };
-            }
-        }
-
-        /// <summary>Removes a gateway; false if there was none with this id.</summary>
-        public static bool RemoveGateway(Guid a_id)
-        {
-            lock (m_gatewayLock)
-            {
-                if (!m_gateways.ContainsKey(a_id)) return false;
-                var copy = new Dictionary<Guid, ATTPBXObjectSerial>(m_gateways);
-                copy.Remove(a_id);
-                m_gateways = copy;
-                return true;
+                m_gateways[a_id] = serial;
             }
         }
 
         #endregion
 
-        private static Dictionary<Guid, ATTPBXObjectSerial> Gateways
-        {
-            get { lock (m_gatewayLock) return m_gateways; }
-        }
-
         private sealed class PBXManagerImpl : IATTPBXManager
         {
-            private readonly Dictionary<Guid, ATTPBXObjectSerial> m_snapshot;
-
-            internal PBXManagerImpl(Dictionary<Guid, ATTPBXObjectSerial> a_snapshot)
-            {
-                m_snapshot = a_snapshot;
-            }
-
             public List<ATTPBXObjectSerial> Query(ATTPBXQueryParam a_param, string a_id)
             {
                 if (a_param != ATTPBXQueryParam.Gateway) throw new ArgumentOutOfRangeException(nameof(a_param));
 
                 var result = new List<ATTPBXObjectSerial>();
                 // Ids are compared as GUIDs, so case and braces do not matter.
-                if (Guid.TryParse(a_id, out var id) && (m_snapshot ?? Gateways).TryGetValue(id, out var gateway))
+                lock (m_gatewayLock)
                 {
-                    result.Add(gateway);
+                    if (Guid.TryParse(a_id, out var id) && m_gateways.TryGetValue(id, out var gateway))
+                    {
+                        result.Add(gateway);
+                    }
                 }
                 return result;
             }

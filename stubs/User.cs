@@ -87,16 +87,6 @@ namespace CALBEREL.Atlas.User
             }
         }
 
-        /// <summary>Removes a user; false if there was none with this id.</summary>
-        public bool RemoveUser(ATGuid a_userGuid)
-        {
-            if (a_userGuid is null) return false;
-            lock (m_lock)
-            {
-                return m_users.Remove(a_userGuid);
-            }
-        }
-
         #endregion
 
         #region IATUserManager
