@@ -14,8 +14,6 @@ namespace CALBEREL.Atlas.Data
         /// </summary>
         public static ATDataConnection GetDBConnection(string a_name)
         {
-            if (string.IsNullOrWhiteSpace(a_name))
-                throw new ArgumentNullException(nameof(a_name));
             MemSqlDbConfiguration.EnsureSet();
             var connection = new MemSqlConnection(a_name);
             connection.Open();

@@ -16,46 +16,26 @@ namespace CALBEREL.Atlas.SqlServer
         public const string InvariantName = "CALBEREL.Atlas.SqlServer";
         public static readonly MemSqlProviderFactory Instance = new MemSqlProviderFactory();
 
-        public override DbConnection CreateConnection() { return new MemSqlConnection(); }
         public override DbCommand CreateCommand() { return new MemSqlCommand(); }
-        public override DbParameter CreateParameter() { return new MemSqlParameter(); }
-        public override DbConnectionStringBuilder CreateConnectionStringBuilder() { return new DbConnectionStringBuilder(); }
     }
 
     /// <summary>
     /// A connection to one named in-memory database. Like SqlConnection it allows one pending local
-    /// transaction, and a command on it must then carry that transaction.
+    /// transaction; the statements run on it belong to that transaction.
     /// </summary>
     public sealed class MemSqlConnection : DbConnection
     {
-        private string m_connectionString = "";
-        private string m_database = "";
+        private string m_database;
         private ConnectionState m_state = ConnectionState.Closed;
         internal MemSqlTransaction m_transaction;
 
-        public MemSqlConnection()
-        {
-        }
-
         public MemSqlConnection(string a_database)
         {
+            m_database = a_database;
             ConnectionString = "Data Source=(in-memory);Initial Catalog=" + a_database;
         }
 
-        public override string ConnectionString
-        {
-            get { return m_connectionString; }
-            set
-            {
-                m_connectionString = value ?? "";
-                // The database name travels in the string, because EF rebuilds connections from it
-                // (the migrations history context does).
-                var builder = new DbConnectionStringBuilder { ConnectionString = m_connectionString };
-                object name;
-                m_database = (builder.TryGetValue("Initial Catalog", out name) || builder.TryGetValue("Database", out name)) ? (string)name : "";
-            }
-        }
-
+        public override string ConnectionString { get; set; }
         public override string Database { get { return m_database; } }
         public override string DataSource { get { return "(in-memory)"; } }
         public override string ServerVersion { get { return "10.00.0000"; } }
@@ -66,15 +46,11 @@ namespace CALBEREL.Atlas.SqlServer
 
         public override void Open()
         {
-            if (m_state == ConnectionState.Open)
-                throw new InvalidOperationException("The connection was not closed. The connection's current state is open.");
             SetState(ConnectionState.Open);
         }
 
         public override void Close()
         {
-            if (m_state == ConnectionState.Closed)
-                return;
             // As with SQL Server, closing drops whatever the pending transaction did.
             if (m_transaction != null)
                 m_transaction.Rollback();
@@ -83,7 +59,7 @@ namespace CALBEREL.Atlas.SqlServer
 
         public override void ChangeDatabase(string a_database)
         {
-            m_database = a_database ?? "";
+            m_database = a_database;
         }
 
         /// <summary>SqlConnection's named form; the name only labels the transaction.</summary>
@@ -92,13 +68,10 @@ namespace CALBEREL.Atlas.SqlServer
             return BeginDbTransaction(IsolationLevel.ReadCommitted);
         }
 
+        /// <summary>The isolation level is ignored: connections are not isolated from each other.</summary>
         protected override DbTransaction BeginDbTransaction(IsolationLevel a_isolationLevel)
         {
-            if (m_state != ConnectionState.Open)
-                throw new InvalidOperationException("BeginTransaction requires an open and available Connection. The connection's current state is closed.");
-            if (m_transaction != null)
-                throw new InvalidOperationException("SqlConnection does not support parallel transactions.");
-            m_transaction = new MemSqlTransaction(this, a_isolationLevel == IsolationLevel.Unspecified ? IsolationLevel.ReadCommitted : a_isolationLevel);
+            m_transaction = new MemSqlTransaction(this);
             return m_transaction;
         }
 
@@ -130,17 +103,15 @@ namespace CALBEREL.Atlas.SqlServer
     {
         private MemSqlConnection m_connection;
         private readonly MemSqlStore m_store;
-        private readonly IsolationLevel m_isolationLevel;
         internal readonly List<Action> m_undo = new List<Action>();
 
-        internal MemSqlTransaction(MemSqlConnection a_connection, IsolationLevel a_isolationLevel)
+        internal MemSqlTransaction(MemSqlConnection a_connection)
         {
             m_connection = a_connection;
             m_store = a_connection.Store;
-            m_isolationLevel = a_isolationLevel;
         }
 
-        public override IsolationLevel IsolationLevel { get { return m_isolationLevel; } }
+        public override IsolationLevel IsolationLevel { get { throw new NotSupportedException(); } }
 
         // Null once finished, as SqlTransaction does; EF reads that as "completed".
         protected override DbConnection DbConnection { get { return m_connection; } }
@@ -151,20 +122,11 @@ namespace CALBEREL.Atlas.SqlServer
 
         private void Finish(bool a_undo)
         {
-            if (m_connection == null)
-                throw new InvalidOperationException("This SqlTransaction has completed; it is no longer usable.");
             if (a_undo)
                 m_store.Undo(m_undo);
             m_undo.Clear();
             m_connection.m_transaction = null;
             m_connection = null;
-        }
-
-        protected override void Dispose(bool a_disposing)
-        {
-            if (a_disposing && m_connection != null)
-                Rollback();
-            base.Dispose(a_disposing);
         }
     }
 
@@ -206,11 +168,7 @@ namespace CALBEREL.Atlas.SqlServer
                 return reader.RecordsAffected;
         }
 
-        public override object ExecuteScalar()
-        {
-            using (MemSqlDataReader reader = Run())
-                return reader.Read() ? reader.GetValue(0) : null;
-        }
+        public override object ExecuteScalar() { throw new NotSupportedException(); }
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior a_behavior)
         {
@@ -219,16 +177,11 @@ namespace CALBEREL.Atlas.SqlServer
 
         private MemSqlDataReader Run()
         {
-            var connection = DbConnection as MemSqlConnection;
-            if (connection == null)
-                throw new InvalidOperationException("ExecuteReader: Connection property has not been initialized.");
-            if (connection.State != ConnectionState.Open)
-                throw new InvalidOperationException("ExecuteReader requires an open and available Connection. The connection's current state is closed.");
-            // SqlClient's rule, which is why the module hands its transaction to every context.
-            if (!ReferenceEquals(DbTransaction, connection.m_transaction))
-                throw new InvalidOperationException(connection.m_transaction != null
-                    ? "ExecuteReader requires the command to have a transaction when the connection assigned to the command is in a pending local transaction. The Transaction property of the command has not been initialized."
-                    : "The transaction is either not associated with the current connection or has been completed.");
+            var connection = (MemSqlConnection)DbConnection;
+            // As SqlClient does: a connection with a pending local transaction takes only commands
+            // that carry it, so a context the module forgot to enlist fails here too.
+            if (connection.m_transaction != null && DbTransaction != connection.m_transaction)
+                throw new InvalidOperationException("The command must carry the connection's pending transaction.");
             return connection.Store.Execute(m_tree, CommandText, m_parameters.ToValues(), connection.m_transaction);
         }
 
@@ -277,19 +230,11 @@ namespace CALBEREL.Atlas.SqlServer
         public override void Insert(int a_index, object a_value) { m_items.Insert(a_index, (DbParameter)a_value); }
         public override void Remove(object a_value) { m_items.Remove(a_value as DbParameter); }
         public override void RemoveAt(int a_index) { m_items.RemoveAt(a_index); }
-        public override void RemoveAt(string a_name) { m_items.RemoveAt(Find(a_name)); }
+        public override void RemoveAt(string a_name) { m_items.RemoveAt(IndexOf(a_name)); }
         protected override DbParameter GetParameter(int a_index) { return m_items[a_index]; }
-        protected override DbParameter GetParameter(string a_name) { return m_items[Find(a_name)]; }
+        protected override DbParameter GetParameter(string a_name) { return m_items[IndexOf(a_name)]; }
         protected override void SetParameter(int a_index, DbParameter a_value) { m_items[a_index] = a_value; }
-        protected override void SetParameter(string a_name, DbParameter a_value) { m_items[Find(a_name)] = a_value; }
-
-        private int Find(string a_name)
-        {
-            int index = IndexOf(a_name);
-            if (index < 0)
-                throw new IndexOutOfRangeException("An SqlParameter with ParameterName '" + a_name + "' is not contained by this SqlParameterCollection.");
-            return index;
-        }
+        protected override void SetParameter(string a_name, DbParameter a_value) { m_items[IndexOf(a_name)] = a_value; }
 
         internal static string Bare(string a_name) { return (a_name ?? "").TrimStart('@'); }
 
@@ -297,31 +242,30 @@ namespace CALBEREL.Atlas.SqlServer
         {
             var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             foreach (DbParameter parameter in m_items)
-                values[Bare(parameter.ParameterName)] = parameter.Value is DBNull ? null : parameter.Value;
+                values[Bare(parameter.ParameterName)] = parameter.Value;
             return values;
         }
     }
 
-    /// <summary>A reader over a result computed in full before it is handed out.</summary>
+    /// <summary>
+    /// A reader over a result computed in full before it is handed out. EF reads it by ordinal with IsDBNull
+    /// and the typed getters; the members it never calls throw NotSupportedException.
+    /// </summary>
     public sealed class MemSqlDataReader : DbDataReader
     {
-        private readonly string[] m_names;
-        private readonly Type[] m_types;
         private readonly List<object[]> m_rows;
         private readonly int m_recordsAffected;
         private int m_position = -1;
         private bool m_closed;
 
-        internal MemSqlDataReader(string[] a_names, Type[] a_types, List<object[]> a_rows, int a_recordsAffected)
+        internal MemSqlDataReader(List<object[]> a_rows, int a_recordsAffected)
         {
-            m_names = a_names;
-            m_types = a_types;
             m_rows = a_rows;
             m_recordsAffected = a_recordsAffected;
         }
 
         public override int Depth { get { return 0; } }
-        public override int FieldCount { get { return m_names.Length; } }
+        public override int FieldCount { get { throw new NotSupportedException(); } }
         public override bool HasRows { get { return m_rows.Count > 0; } }
         public override bool IsClosed { get { return m_closed; } }
         public override int RecordsAffected { get { return m_recordsAffected; } }
@@ -338,33 +282,18 @@ namespace CALBEREL.Atlas.SqlServer
         public override bool NextResult() { return false; }
         public override void Close() { m_closed = true; }
 
-        private object Raw(int a_ordinal)
-        {
-            if (m_position < 0 || m_position >= m_rows.Count)
-                throw new InvalidOperationException("Invalid attempt to read when no data is present.");
-            return m_rows[m_position][a_ordinal];
-        }
-
         public override object GetValue(int a_ordinal)
         {
-            object value = Raw(a_ordinal);
+            object value = m_rows[m_position][a_ordinal];
             if (value == null)
-                return DBNull.Value;
+                return DBNull.Value;    // EF's materializer reads a NULL it cannot take this way, for its error message
             // A copy, so a caller changing its array cannot change the stored row.
             var bytes = value as byte[];
             return bytes != null ? bytes.Clone() : value;
         }
 
-        public override int GetValues(object[] a_values)
-        {
-            int count = Math.Min(a_values.Length, m_names.Length);
-            for (int i = 0; i < count; i++)
-                a_values[i] = GetValue(i);
-            return count;
-        }
-
-        public override bool IsDBNull(int a_ordinal) { return Raw(a_ordinal) == null; }
-        public override T GetFieldValue<T>(int a_ordinal) { return (T)GetValue(a_ordinal); }
+        public override int GetValues(object[] a_values) { throw new NotSupportedException(); }
+        public override bool IsDBNull(int a_ordinal) { return m_rows[m_position][a_ordinal] == null; }
         public override bool GetBoolean(int a_ordinal) { return (bool)GetValue(a_ordinal); }
         public override byte GetByte(int a_ordinal) { return (byte)GetValue(a_ordinal); }
         public override char GetChar(int a_ordinal) { return ((string)GetValue(a_ordinal))[0]; }
@@ -377,52 +306,21 @@ namespace CALBEREL.Atlas.SqlServer
         public override int GetInt32(int a_ordinal) { return (int)GetValue(a_ordinal); }
         public override long GetInt64(int a_ordinal) { return (long)GetValue(a_ordinal); }
         public override string GetString(int a_ordinal) { return (string)GetValue(a_ordinal); }
-
-        public override long GetBytes(int a_ordinal, long a_dataOffset, byte[] a_buffer, int a_bufferOffset, int a_length)
-        {
-            var data = (byte[])Raw(a_ordinal);
-            if (a_buffer == null)
-                return data.Length;
-            int count = (int)Math.Max(0, Math.Min(a_length, data.Length - a_dataOffset));
-            Array.Copy(data, a_dataOffset, a_buffer, a_bufferOffset, count);
-            return count;
-        }
-
-        public override long GetChars(int a_ordinal, long a_dataOffset, char[] a_buffer, int a_bufferOffset, int a_length)
-        {
-            var data = (string)Raw(a_ordinal);
-            if (a_buffer == null)
-                return data.Length;
-            int count = (int)Math.Max(0, Math.Min(a_length, data.Length - a_dataOffset));
-            data.CopyTo((int)a_dataOffset, a_buffer, a_bufferOffset, count);
-            return count;
-        }
-
-        public override string GetName(int a_ordinal) { return m_names[a_ordinal]; }
-        public override Type GetFieldType(int a_ordinal) { return m_types[a_ordinal]; }
-        public override string GetDataTypeName(int a_ordinal) { return m_types[a_ordinal].Name; }
-
-        public override int GetOrdinal(string a_name)
-        {
-            int index = Array.FindIndex(m_names, n => string.Equals(n, a_name, StringComparison.OrdinalIgnoreCase));
-            if (index < 0)
-                throw new IndexOutOfRangeException(a_name);
-            return index;
-        }
-
+        public override long GetBytes(int a_ordinal, long a_dataOffset, byte[] a_buffer, int a_bufferOffset, int a_length) { throw new NotSupportedException(); }
+        public override long GetChars(int a_ordinal, long a_dataOffset, char[] a_buffer, int a_bufferOffset, int a_length) { throw new NotSupportedException(); }
+        public override string GetName(int a_ordinal) { throw new NotSupportedException(); }
+        public override Type GetFieldType(int a_ordinal) { throw new NotSupportedException(); }
+        public override string GetDataTypeName(int a_ordinal) { throw new NotSupportedException(); }
+        public override int GetOrdinal(string a_name) { throw new NotSupportedException(); }
         public override IEnumerator GetEnumerator() { return new DbEnumerator(this); }
     }
 
-    /// <summary>A database error with SQL Server's error number and message wording.</summary>
+    /// <summary>A database error with SQL Server's message wording (the module looks for the index name in it).</summary>
     public sealed class MemSqlException : DbException
     {
-        public MemSqlException(int a_number, string a_message)
+        public MemSqlException(string a_message)
             : base(a_message)
         {
-            Number = a_number;
         }
-
-        /// <summary>SQL Server's number: 2627 primary key, 2601 unique index, 547 foreign key, 515 null, 208 unknown table.</summary>
-        public int Number { get; }
     }
 }

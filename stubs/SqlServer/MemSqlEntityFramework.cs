@@ -31,8 +31,6 @@ namespace CALBEREL.Atlas.SqlServer
         {
             SetProviderFactory(MemSqlProviderFactory.InvariantName, MemSqlProviderFactory.Instance);
             SetProviderServices(MemSqlProviderFactory.InvariantName, MemSqlProviderServices.Instance);
-            SetDefaultConnectionFactory(new MemSqlConnectionFactory());
-            SetManifestTokenResolver(new MemSqlManifestTokenResolver());
             SetTableExistenceChecker(MemSqlProviderFactory.InvariantName, new MemSqlTableExistenceChecker());
         }
 
@@ -49,17 +47,6 @@ namespace CALBEREL.Atlas.SqlServer
         }
     }
 
-    /// <summary>A context built from a name or connection string gets a stand-in connection, never SqlClient's.</summary>
-    public sealed class MemSqlConnectionFactory : IDbConnectionFactory
-    {
-        public DbConnection CreateConnection(string a_nameOrConnectionString)
-        {
-            return a_nameOrConnectionString.Contains("=")
-                ? new MemSqlConnection { ConnectionString = a_nameOrConnectionString }
-                : new MemSqlConnection(a_nameOrConnectionString);
-        }
-    }
-
     /// <summary>
     /// EF takes an open connection's database to exist and then asks this whether the model's tables are
     /// there; when none is, its initializer creates them (the module hands EF an open connection).
@@ -70,14 +57,6 @@ namespace CALBEREL.Atlas.SqlServer
         {
             MemSqlStore store = MemSqlStore.Get(a_connection.Database);
             return a_modelTables.Any(t => store.HasTable((t.Schema ?? "dbo") + "." + (t.Table ?? t.Name)));
-        }
-    }
-
-    public sealed class MemSqlManifestTokenResolver : IManifestTokenResolver
-    {
-        public string ResolveManifestToken(DbConnection a_connection)
-        {
-            return MemSqlProviderServices.ManifestToken;
         }
     }
 
@@ -116,11 +95,6 @@ namespace CALBEREL.Atlas.SqlServer
             ((MemSqlConnection)a_connection).Store.CreateDatabase(DbCreateDatabaseScript(ManifestToken, a_storeItemCollection));
         }
 
-        protected override void DbDeleteDatabase(DbConnection a_connection, int? a_commandTimeout, StoreItemCollection a_storeItemCollection)
-        {
-            ((MemSqlConnection)a_connection).Store.DropDatabase();
-        }
-
         /// <summary>
         /// One statement a line: CREATE TABLE with its primary key, CREATE UNIQUE INDEX for each unique ':Index'
         /// annotation, then ALTER TABLE ... FOREIGN KEY for each association (ON DELETE CASCADE where the
@@ -134,8 +108,7 @@ namespace CALBEREL.Atlas.SqlServer
             {
                 foreach (EntitySet set in container.BaseEntitySets.OfType<EntitySet>())
                 {
-                    IEnumerable<string> columns = set.ElementType.Properties.Select(p => "[" + p.Name + "] " + StoreTypeText(p.TypeUsage) +
-                        (p.StoreGeneratedPattern == StoreGeneratedPattern.Identity ? " IDENTITY" : "") + (p.Nullable ? " NULL" : " NOT NULL"));
+                    IEnumerable<string> columns = set.ElementType.Properties.Select(p => "[" + p.Name + "] " + StoreTypeText(p.TypeUsage) + (p.Nullable ? " NULL" : " NOT NULL"));
                     tables.AppendLine("CREATE TABLE " + TableName(set) + " (" + string.Join(", ", columns) + ", CONSTRAINT [PK_" + Schema(set) + "." + Table(set) +
                                       "] PRIMARY KEY (" + ColumnList(set.ElementType.KeyMembers.Select(k => k.Name)) + "));");
                     foreach (KeyValuePair<string, List<KeyValuePair<int, string>>> index in UniqueIndexes(set.ElementType))
@@ -143,9 +116,7 @@ namespace CALBEREL.Atlas.SqlServer
                 }
                 foreach (AssociationSet set in container.BaseEntitySets.OfType<AssociationSet>())
                 {
-                    ReferentialConstraint constraint = set.ElementType.ReferentialConstraints.FirstOrDefault();
-                    if (constraint == null)
-                        continue;
+                    ReferentialConstraint constraint = set.ElementType.ReferentialConstraints.Single();
                     EntitySet principal = set.AssociationSetEnds[constraint.FromRole.Name].EntitySet;
                     EntitySet dependent = set.AssociationSetEnds[constraint.ToRole.Name].EntitySet;
                     bool cascade = ((AssociationEndMember)constraint.FromRole).DeleteBehavior == OperationAction.Cascade;
@@ -164,17 +135,13 @@ namespace CALBEREL.Atlas.SqlServer
         private static string TableName(EntitySet a_set) { return "[" + Schema(a_set) + "].[" + Table(a_set) + "]"; }
         private static string ColumnList(IEnumerable<string> a_names) { return string.Join(", ", a_names.Select(n => "[" + n + "]")); }
 
+        /// <summary>The store type's name, with (length) or (max) for strings and binaries.</summary>
         private static string StoreTypeText(TypeUsage a_type)
         {
             string name = a_type.EdmType.Name;
             Facet facet;
             if (a_type.Facets.TryGetValue("MaxLength", false, out facet))
                 return name + (facet.IsUnbounded || facet.Value == null || (int)facet.Value >= MemSqlProviderManifest.MaxLength ? "(max)" : "(" + facet.Value + ")");
-            if (a_type.Facets.TryGetValue("Precision", false, out facet) && facet.Value != null)
-            {
-                Facet scale;
-                return name + "(" + facet.Value + (a_type.Facets.TryGetValue("Scale", false, out scale) && scale.Value != null ? "," + scale.Value : "") + ")";
-            }
             return name;
         }
 
@@ -186,16 +153,12 @@ namespace CALBEREL.Atlas.SqlServer
             {
                 foreach (MetadataProperty annotation in property.MetadataProperties.Where(m => m.Name.EndsWith(":" + IndexAnnotation.AnnotationName, StringComparison.Ordinal)))
                 {
-                    var value = annotation.Value as IndexAnnotation ??
-                                (annotation.Value is string ? (IndexAnnotation)new IndexAnnotationSerializer().Deserialize(IndexAnnotation.AnnotationName, (string)annotation.Value) : null);
-                    if (value == null)
-                        continue;
-                    foreach (IndexAttribute index in value.Indexes.Where(i => i.IsUnique))
+                    // Non-unique indexes (EF's foreign key convention adds them) change no result, so only unique ones are made.
+                    foreach (IndexAttribute index in ((IndexAnnotation)annotation.Value).Indexes.Where(i => i.IsUnique))
                     {
-                        string name = index.Name ?? "IX_" + property.Name;
                         List<KeyValuePair<int, string>> columns;
-                        if (!indexes.TryGetValue(name, out columns))
-                            indexes[name] = columns = new List<KeyValuePair<int, string>>();
+                        if (!indexes.TryGetValue(index.Name, out columns))
+                            indexes[index.Name] = columns = new List<KeyValuePair<int, string>>();
                         columns.Add(new KeyValuePair<int, string>(index.Order, property.Name));
                     }
                 }
@@ -229,18 +192,9 @@ namespace CALBEREL.Atlas.SqlServer
         private const string Xml =
             "<ProviderManifest Namespace=\"MemSql\" xmlns=\"http://schemas.microsoft.com/ado/2006/04/edm/providermanifest\"><Types>" +
             "<Type Name=\"bit\" PrimitiveTypeKind=\"Boolean\" />" +
-            "<Type Name=\"tinyint\" PrimitiveTypeKind=\"Byte\" />" +
-            "<Type Name=\"smallint\" PrimitiveTypeKind=\"Int16\" />" +
             "<Type Name=\"int\" PrimitiveTypeKind=\"Int32\" />" +
-            "<Type Name=\"bigint\" PrimitiveTypeKind=\"Int64\" />" +
-            "<Type Name=\"real\" PrimitiveTypeKind=\"Single\" />" +
-            "<Type Name=\"float\" PrimitiveTypeKind=\"Double\" />" +
-            "<Type Name=\"decimal\" PrimitiveTypeKind=\"Decimal\"><FacetDescriptions><Precision Minimum=\"1\" Maximum=\"38\" DefaultValue=\"18\" Constant=\"false\" />" +
-            "<Scale Minimum=\"0\" Maximum=\"38\" DefaultValue=\"0\" Constant=\"false\" /></FacetDescriptions></Type>" +
             "<Type Name=\"uniqueidentifier\" PrimitiveTypeKind=\"Guid\" />" +
             "<Type Name=\"datetime2\" PrimitiveTypeKind=\"DateTime\"><FacetDescriptions><Precision Minimum=\"0\" Maximum=\"7\" DefaultValue=\"7\" Constant=\"false\" /></FacetDescriptions></Type>" +
-            "<Type Name=\"time\" PrimitiveTypeKind=\"Time\"><FacetDescriptions><Precision Minimum=\"0\" Maximum=\"7\" DefaultValue=\"7\" Constant=\"false\" /></FacetDescriptions></Type>" +
-            "<Type Name=\"datetimeoffset\" PrimitiveTypeKind=\"DateTimeOffset\"><FacetDescriptions><Precision Minimum=\"0\" Maximum=\"7\" DefaultValue=\"7\" Constant=\"false\" /></FacetDescriptions></Type>" +
             "<Type Name=\"nvarchar\" PrimitiveTypeKind=\"String\"><FacetDescriptions><MaxLength Minimum=\"1\" Maximum=\"2147483647\" DefaultValue=\"2147483647\" Constant=\"false\" />" +
             "<Unicode DefaultValue=\"true\" Constant=\"true\" /><FixedLength DefaultValue=\"false\" Constant=\"true\" /></FacetDescriptions></Type>" +
             "<Type Name=\"varbinary\" PrimitiveTypeKind=\"Binary\"><FacetDescriptions><MaxLength Minimum=\"1\" Maximum=\"2147483647\" DefaultValue=\"2147483647\" Constant=\"false\" />" +
@@ -286,22 +240,8 @@ namespace CALBEREL.Atlas.SqlServer
                             return length.HasValue ? TypeUsage.CreateBinaryTypeUsage(a_to, false, length.Value) : TypeUsage.CreateBinaryTypeUsage(a_to, false);
                         return length.HasValue ? TypeUsage.CreateStringTypeUsage(a_to, true, false, length.Value) : TypeUsage.CreateStringTypeUsage(a_to, true, false);
                     }
-                case PrimitiveTypeKind.Decimal:
-                    {
-                        Facet scale;
-                        if (a_from.Facets.TryGetValue("Precision", false, out facet) && facet.Value is byte && a_from.Facets.TryGetValue("Scale", false, out scale) && scale.Value is byte)
-                            return TypeUsage.CreateDecimalTypeUsage(a_to, (byte)facet.Value, (byte)scale.Value);
-                        return TypeUsage.CreateDecimalTypeUsage(a_to, 18, 2);
-                    }
                 case PrimitiveTypeKind.DateTime:
-                case PrimitiveTypeKind.Time:
-                case PrimitiveTypeKind.DateTimeOffset:
-                    {
-                        byte? precision = a_from.Facets.TryGetValue("Precision", false, out facet) && facet.Value is byte ? (byte)facet.Value : (byte?)null;
-                        if (a_to.PrimitiveTypeKind == PrimitiveTypeKind.DateTime)
-                            return TypeUsage.CreateDateTimeTypeUsage(a_to, precision);
-                        return a_to.PrimitiveTypeKind == PrimitiveTypeKind.Time ? TypeUsage.CreateTimeTypeUsage(a_to, precision) : TypeUsage.CreateDateTimeOffsetTypeUsage(a_to, precision);
-                    }
+                    return TypeUsage.CreateDateTimeTypeUsage(a_to, null);   // the model sets no precision
                 default:
                     return TypeUsage.CreateDefaultTypeUsage(a_to);
             }

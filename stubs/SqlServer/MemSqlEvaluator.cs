@@ -6,8 +6,6 @@ using System.Collections.Generic;
 using System.Data.Entity.Core.Common.CommandTrees;
 using System.Data.Entity.Core.Metadata.Edm;
 using System.Linq;
-using System.Text;
-using System.Text.RegularExpressions;
 
 namespace CALBEREL.Atlas.SqlServer
 {
@@ -25,12 +23,7 @@ namespace CALBEREL.Atlas.SqlServer
 
         public object Get(string a_name)
         {
-            int index = Array.IndexOf(Names, a_name);
-            if (index < 0)
-                index = Array.FindIndex(Names, n => string.Equals(n, a_name, StringComparison.OrdinalIgnoreCase));
-            if (index < 0)
-                throw new InvalidOperationException("The row has no member '" + a_name + "'.");
-            return Values[index];
+            return Values[Array.IndexOf(Names, a_name)];
         }
     }
 
@@ -52,7 +45,7 @@ namespace CALBEREL.Atlas.SqlServer
         {
             var query = a_tree as DbQueryCommandTree;
             if (query != null)
-                return Reader(((CollectionType)query.Query.ResultType.EdmType).TypeUsage, List(query.Query), -1);
+                return Reader(query.Query.ResultType, List(query.Query));
 
             var insert = a_tree as DbInsertCommandTree;
             if (insert != null)
@@ -61,24 +54,22 @@ namespace CALBEREL.Atlas.SqlServer
                 var row = new object[table.Columns.Length];
                 Assign(table, insert.SetClauses, row);
                 m_store.Insert(table, row, m_undo);
-                return Returning(insert.Returning, insert.Target.VariableName, table, new List<object[]> { row });
+                return Affected(insert.Returning, 1);
             }
 
             var update = a_tree as DbUpdateCommandTree;
             if (update != null)
             {
                 MemSqlTable table = m_store.Table(((DbScanExpression)update.Target.Expression).Target);
-                var changed = new List<object[]>();
-                foreach (object[] old in Matching(table, update.Target.VariableName, update.Predicate))
+                List<object[]> rows = Matching(table, update.Target.VariableName, update.Predicate);
+                foreach (object[] old in rows)
                 {
                     Bind(update.Target.VariableName, new MemSqlRecord(table.Columns, old));
                     var row = (object[])old.Clone();
                     Assign(table, update.SetClauses, row);
                     m_store.Update(table, old, row, m_undo);
-                    changed.Add(row);
                 }
-                // EF compares this count with what it expected, to detect concurrent changes.
-                return Returning(update.Returning, update.Target.VariableName, table, changed);
+                return Affected(update.Returning, rows.Count);
             }
 
             var delete = a_tree as DbDeleteCommandTree;
@@ -88,7 +79,7 @@ namespace CALBEREL.Atlas.SqlServer
                 List<object[]> rows = Matching(table, delete.Target.VariableName, delete.Predicate);
                 foreach (object[] row in rows)
                     m_store.Delete(table, row, m_undo);
-                return new MemSqlDataReader(new string[0], new Type[0], new List<object[]>(), rows.Count);
+                return Affected(null, rows.Count);
             }
             throw new NotSupportedException("The in-memory SQL Server stand-in does not run " + a_tree.CommandTreeKind + " command trees.");
         }
@@ -111,35 +102,22 @@ namespace CALBEREL.Atlas.SqlServer
             return rows;
         }
 
-        private MemSqlDataReader Returning(DbExpression a_returning, string a_variable, MemSqlTable a_table, List<object[]> a_rows)
+        /// <summary>
+        /// The affected count, which EF compares with what it expected to detect concurrent changes. The model's
+        /// keys are all set by the module, so no statement has store-generated values to return.
+        /// </summary>
+        private static MemSqlDataReader Affected(DbExpression a_returning, int a_count)
         {
-            if (a_returning == null)
-                return new MemSqlDataReader(new string[0], new Type[0], new List<object[]>(), a_rows.Count);
-            var values = new List<object>();
-            foreach (object[] row in a_rows)
-            {
-                Bind(a_variable, new MemSqlRecord(a_table.Columns, row));
-                values.Add(Eval(a_returning));
-            }
-            return Reader(a_returning.ResultType, values, a_rows.Count);
+            if (a_returning != null)
+                throw new NotSupportedException("The in-memory SQL Server stand-in returns no store-generated values.");
+            return new MemSqlDataReader(new List<object[]>(), a_count);
         }
 
-        /// <summary>Columns follow the row type's member order; each value gets the column's exact CLR type.</summary>
-        private static MemSqlDataReader Reader(TypeUsage a_elementType, List<object> a_items, int a_recordsAffected)
+        /// <summary>Columns follow the row type's member order; the values already have their columns' CLR types.</summary>
+        private static MemSqlDataReader Reader(TypeUsage a_collectionType, List<object> a_items)
         {
-            var structural = a_elementType.EdmType as StructuralType;
-            EdmProperty[] members = structural != null ? structural.Members.OfType<EdmProperty>().ToArray() : null;
-            string[] names = members != null ? members.Select(m => m.Name).ToArray() : new[] { "C1" };
-            Type[] types = members != null ? members.Select(m => ClrType(m.TypeUsage)).ToArray() : new[] { ClrType(a_elementType) };
-            var rows = new List<object[]>();
-            foreach (object item in a_items)
-            {
-                var record = item as MemSqlRecord;
-                rows.Add(members == null
-                    ? new[] { MemSqlValues.ToType(item, types[0]) }
-                    : names.Select((n, i) => MemSqlValues.ToType(record == null ? null : record.Get(n), types[i])).ToArray());
-            }
-            return new MemSqlDataReader(names, types, rows, a_recordsAffected);
+            string[] names = RowNames(a_collectionType);
+            return new MemSqlDataReader(a_items.Select(r => names.Select(((MemSqlRecord)r).Get).ToArray()).ToList(), -1);
         }
 
         // expressions //////////////////////////////////////////////////////////////////////////////
@@ -153,13 +131,7 @@ namespace CALBEREL.Atlas.SqlServer
                 case DbExpressionKind.Null:
                     return null;
                 case DbExpressionKind.ParameterReference:
-                    {
-                        string name = ((DbParameterReferenceExpression)a_expression).ParameterName;
-                        object value;
-                        if (!m_parameters.TryGetValue(name, out value))
-                            throw new MemSqlException(137, "Must declare the scalar variable \"@" + name + "\".");
-                        return MemSqlValues.ToType(value, ClrType(a_expression.ResultType));
-                    }
+                    return m_parameters[((DbParameterReferenceExpression)a_expression).ParameterName];
                 case DbExpressionKind.VariableReference:
                     return m_variables[((DbVariableReferenceExpression)a_expression).VariableName];
                 case DbExpressionKind.Property:
@@ -201,34 +173,17 @@ namespace CALBEREL.Atlas.SqlServer
                         var sort = (DbSortExpression)a_expression;
                         return Sort(sort.Input, sort.SortOrder);
                     }
-                case DbExpressionKind.Skip:
-                    {
-                        var skip = (DbSkipExpression)a_expression;
-                        return Sort(skip.Input, skip.SortOrder).Skip(Convert.ToInt32(Eval(skip.Count))).ToList();
-                    }
                 case DbExpressionKind.Limit:
                     {
                         var limit = (DbLimitExpression)a_expression;
                         return List(limit.Argument).Take(Convert.ToInt32(Eval(limit.Limit))).ToList();
-                    }
-                case DbExpressionKind.Distinct:
-                    {
-                        var seen = new HashSet<string>();
-                        return List(((DbUnaryExpression)a_expression).Argument).Where(x => seen.Add(MemSqlValues.Key(x))).ToList();
                     }
                 case DbExpressionKind.UnionAll:
                     {
                         // The right branch's rows take the union's member names, so later lookups by name work.
                         var union = (DbBinaryExpression)a_expression;
                         string[] names = RowNames(a_expression.ResultType);
-                        return List(union.Left).Concat(List(union.Right))
-                            .Select(x => x is MemSqlRecord && names != null ? new MemSqlRecord(names, ((MemSqlRecord)x).Values) : x).ToList();
-                    }
-                case DbExpressionKind.Element:
-                    {
-                        object first = List(((DbUnaryExpression)a_expression).Argument).FirstOrDefault();
-                        var record = first as MemSqlRecord;
-                        return record != null && !(a_expression.ResultType.EdmType is StructuralType) && record.Values.Length == 1 ? record.Values[0] : first;
+                        return List(union.Left).Concat(List(union.Right)).Select(x => (object)new MemSqlRecord(names, ((MemSqlRecord)x).Values)).ToList();
                     }
                 case DbExpressionKind.IsEmpty:
                     return List(((DbUnaryExpression)a_expression).Argument).Count == 0;
@@ -250,14 +205,11 @@ namespace CALBEREL.Atlas.SqlServer
                             return decisive;
                         return left == null || right == null ? null : (object)!decisive;
                     }
-                case DbExpressionKind.Equals: return Comparison(a_expression, c => c == 0);
-                case DbExpressionKind.NotEquals: return Comparison(a_expression, c => c != 0);
-                case DbExpressionKind.LessThan: return Comparison(a_expression, c => c < 0);
-                case DbExpressionKind.LessThanOrEquals: return Comparison(a_expression, c => c <= 0);
-                case DbExpressionKind.GreaterThan: return Comparison(a_expression, c => c > 0);
-                case DbExpressionKind.GreaterThanOrEquals: return Comparison(a_expression, c => c >= 0);
-                case DbExpressionKind.Like:
-                    return Like((DbLikeExpression)a_expression);
+                case DbExpressionKind.Equals:
+                    {
+                        var binary = (DbBinaryExpression)a_expression;
+                        return MemSqlValues.SqlEquals(Eval(binary.Left), Eval(binary.Right));
+                    }
                 case DbExpressionKind.Case:
                     {
                         var @case = (DbCaseExpression)a_expression;
@@ -268,32 +220,14 @@ namespace CALBEREL.Atlas.SqlServer
                         }
                         return Eval(@case.Else);
                     }
-                case DbExpressionKind.Cast:
-                    return MemSqlValues.ToType(Eval(((DbUnaryExpression)a_expression).Argument), ClrType(a_expression.ResultType));
                 case DbExpressionKind.NewInstance:
                     {
                         object[] values = ((DbNewInstanceExpression)a_expression).Arguments.Select(Eval).ToArray();
-                        if (a_expression.ResultType.EdmType is CollectionType)
-                            return values.ToList();
                         return new MemSqlRecord(((StructuralType)a_expression.ResultType.EdmType).Members.OfType<EdmProperty>().Select(m => m.Name).ToArray(), values);
                     }
                 case DbExpressionKind.InnerJoin:
                 case DbExpressionKind.LeftOuterJoin:
-                case DbExpressionKind.FullOuterJoin:
                     return Join((DbJoinExpression)a_expression);
-                case DbExpressionKind.CrossJoin:
-                    {
-                        var join = (DbCrossJoinExpression)a_expression;
-                        IEnumerable<object[]> combinations = new[] { new object[0] };
-                        foreach (DbExpressionBinding input in join.Inputs)
-                        {
-                            List<object> items = List(input.Expression);
-                            combinations = combinations.SelectMany(c => items.Select(x => c.Concat(new[] { x }).ToArray())).ToList();
-                        }
-                        string[] names = join.Inputs.Select(i => i.VariableName).ToArray();
-                        return combinations.Select(c => (object)new MemSqlRecord(names, c)).ToList();
-                    }
-                case DbExpressionKind.CrossApply:
                 case DbExpressionKind.OuterApply:
                     {
                         var apply = (DbApplyExpression)a_expression;
@@ -303,7 +237,7 @@ namespace CALBEREL.Atlas.SqlServer
                         {
                             Bind(apply.Input.VariableName, item);
                             List<object> applied = List(apply.Apply.Expression);
-                            if (applied.Count == 0 && a_expression.ExpressionKind == DbExpressionKind.OuterApply)
+                            if (applied.Count == 0)
                                 result.Add(new MemSqlRecord(names, new[] { item, null }));
                             foreach (object other in applied)
                                 result.Add(new MemSqlRecord(names, new[] { item, other }));
@@ -312,15 +246,6 @@ namespace CALBEREL.Atlas.SqlServer
                     }
                 case DbExpressionKind.GroupBy:
                     return GroupBy((DbGroupByExpression)a_expression);
-                case DbExpressionKind.Function:
-                    return Function((DbFunctionExpression)a_expression);
-                case DbExpressionKind.Plus:
-                case DbExpressionKind.Minus:
-                case DbExpressionKind.Multiply:
-                case DbExpressionKind.Divide:
-                case DbExpressionKind.Modulo:
-                case DbExpressionKind.UnaryMinus:
-                    return Arithmetic((DbArithmeticExpression)a_expression);
                 default:
                     throw new NotSupportedException("The in-memory SQL Server stand-in does not evaluate " + a_expression.ExpressionKind + " expressions.");
             }
@@ -333,10 +258,7 @@ namespace CALBEREL.Atlas.SqlServer
 
         private List<object> List(DbExpression a_expression)
         {
-            var list = Eval(a_expression) as List<object>;
-            if (list == null)
-                throw new NotSupportedException("Expected a collection from " + a_expression.ExpressionKind + ".");
-            return list;
+            return (List<object>)Eval(a_expression);
         }
 
         private static bool IsTrue(object a_value)
@@ -344,46 +266,11 @@ namespace CALBEREL.Atlas.SqlServer
             return a_value is bool && (bool)a_value;
         }
 
-        private static Type ClrType(TypeUsage a_type)
-        {
-            var primitive = a_type.EdmType as PrimitiveType;
-            return primitive != null ? primitive.ClrEquivalentType : typeof(object);
-        }
-
+        /// <summary>The member names of a collection's row type.</summary>
         private static string[] RowNames(TypeUsage a_collectionType)
         {
-            var collection = a_collectionType.EdmType as CollectionType;
-            var structural = collection != null ? collection.TypeUsage.EdmType as StructuralType : null;
-            return structural != null ? structural.Members.OfType<EdmProperty>().Select(m => m.Name).ToArray() : null;
-        }
-
-        private object Comparison(DbExpression a_expression, Func<int, bool> a_test)
-        {
-            var binary = (DbBinaryExpression)a_expression;
-            object left = Eval(binary.Left);
-            object right = Eval(binary.Right);
-            if (left == null || right == null)
-                return null;
-            return a_test(MemSqlValues.Compare(left, right));
-        }
-
-        private object Like(DbLikeExpression a_like)
-        {
-            var input = (string)Eval(a_like.Argument);
-            var pattern = (string)Eval(a_like.Pattern);
-            var escape = (string)Eval(a_like.Escape);
-            if (input == null || pattern == null)
-                return null;
-            var regex = new StringBuilder("^");
-            for (int i = 0; i < pattern.Length; i++)
-            {
-                char c = pattern[i];
-                if (!string.IsNullOrEmpty(escape) && c == escape[0] && i + 1 < pattern.Length)
-                    regex.Append(Regex.Escape(pattern[++i].ToString()));
-                else
-                    regex.Append(c == '%' ? ".*" : c == '_' ? "." : Regex.Escape(c.ToString()));
-            }
-            return Regex.IsMatch(input.TrimEnd(' '), regex.Append("$").ToString(), RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            var structural = (StructuralType)((CollectionType)a_collectionType.EdmType).TypeUsage.EdmType;
+            return structural.Members.OfType<EdmProperty>().Select(m => m.Name).ToArray();
         }
 
         /// <summary>A stable sort: rows with equal keys keep their order.</summary>
@@ -415,7 +302,6 @@ namespace CALBEREL.Atlas.SqlServer
             var names = new[] { a_join.Left.VariableName, a_join.Right.VariableName };
             List<object> left = List(a_join.Left.Expression);
             List<object> right = List(a_join.Right.Expression);
-            var matched = new bool[right.Count];
             var result = new List<object>();
             foreach (object leftItem in left)
             {
@@ -427,19 +313,11 @@ namespace CALBEREL.Atlas.SqlServer
                     if (IsTrue(Eval(a_join.JoinCondition)))
                     {
                         result.Add(new MemSqlRecord(names, new[] { leftItem, right[i] }));
-                        any = matched[i] = true;
+                        any = true;
                     }
                 }
                 if (!any && a_join.ExpressionKind != DbExpressionKind.InnerJoin)
                     result.Add(new MemSqlRecord(names, new[] { leftItem, null }));
-            }
-            if (a_join.ExpressionKind == DbExpressionKind.FullOuterJoin)
-            {
-                for (int i = 0; i < right.Count; i++)
-                {
-                    if (!matched[i])
-                        result.Add(new MemSqlRecord(names, new[] { null, right[i] }));
-                }
             }
             return result;
         }
@@ -477,108 +355,22 @@ namespace CALBEREL.Atlas.SqlServer
             return result;
         }
 
+        /// <summary>COUNT of the non-NULL values, as SQL counts: the one aggregate that EF's Count() produces.</summary>
         private object Aggregate(DbAggregate a_aggregate, DbGroupExpressionBinding a_input, List<object> a_items)
         {
-            var arguments = new List<object>();
+            var function = a_aggregate as DbFunctionAggregate;
+            if (function == null || function.Distinct || !function.Function.Name.Equals("Count", StringComparison.OrdinalIgnoreCase))
+                throw new NotSupportedException("The in-memory SQL Server stand-in has no aggregate " +
+                                                (function == null ? "of group elements" : function.Function.FullName + (function.Distinct ? " DISTINCT" : "")) + ".");
+            int count = 0;
             foreach (object item in a_items)
             {
                 Bind(a_input.VariableName, item);
                 Bind(a_input.GroupVariableName, item);
-                arguments.Add(Eval(a_aggregate.Arguments[0]));
+                if (Eval(a_aggregate.Arguments[0]) != null)
+                    count++;
             }
-            var function = a_aggregate as DbFunctionAggregate;
-            if (function == null)
-                return arguments;       // a group aggregate: the group's elements
-            if (function.Distinct)
-            {
-                var seen = new HashSet<string>();
-                arguments = arguments.Where(a => seen.Add(MemSqlValues.Key(a))).ToList();
-            }
-            List<object> present = arguments.Where(a => a != null).ToList();
-            object value;
-            switch (function.Function.Name.ToUpperInvariant())
-            {
-                case "COUNT":
-                case "BIGCOUNT":
-                case "COUNT_BIG":
-                    value = present.Count;
-                    break;
-                case "MAX":
-                    value = present.Count == 0 ? null : present.Aggregate((a, b) => MemSqlValues.Compare(a, b) >= 0 ? a : b);
-                    break;
-                case "MIN":
-                    value = present.Count == 0 ? null : present.Aggregate((a, b) => MemSqlValues.Compare(a, b) <= 0 ? a : b);
-                    break;
-                case "SUM":
-                    value = present.Count == 0 ? null : (object)present.Sum(a => Convert.ToDecimal(a));
-                    break;
-                case "AVG":
-                    value = present.Count == 0 ? null : (object)present.Average(a => Convert.ToDecimal(a));
-                    break;
-                default:
-                    throw new NotSupportedException("The in-memory SQL Server stand-in has no aggregate " + function.Function.FullName + ".");
-            }
-            return MemSqlValues.ToType(value, ClrType(a_aggregate.ResultType));
-        }
-
-        private object Function(DbFunctionExpression a_function)
-        {
-            List<object> arguments = a_function.Arguments.Select(Eval).ToList();
-            if (arguments.Any(a => a == null))
-                return null;
-            object value;
-            var text = arguments.Count > 0 ? arguments[0] as string : null;
-            var other = arguments.Count > 1 ? arguments[1] as string : null;
-            const StringComparison collation = StringComparison.OrdinalIgnoreCase;
-            // EF's canonical string functions; positions are 1-based, as in SQL.
-            switch (a_function.Function.Name.ToUpperInvariant())
-            {
-                case "TOLOWER": case "LOWER": value = text.ToLowerInvariant(); break;
-                case "TOUPPER": case "UPPER": value = text.ToUpperInvariant(); break;
-                case "TRIM": value = text.Trim(); break;
-                case "LTRIM": value = text.TrimStart(); break;
-                case "RTRIM": value = text.TrimEnd(); break;
-                case "LENGTH": case "LEN": value = text.TrimEnd(' ').Length; break;
-                case "CONCAT": value = string.Concat(arguments); break;
-                case "CONTAINS": value = text.IndexOf(other, collation) >= 0; break;
-                case "STARTSWITH": value = text.StartsWith(other, collation); break;
-                case "ENDSWITH": value = text.EndsWith(other, collation); break;
-                case "INDEXOF": value = ((string)arguments[1]).IndexOf((string)arguments[0], collation) + 1; break;
-                case "REPLACE": value = text.Replace(other, (string)arguments[2], collation); break;
-                case "SUBSTRING":
-                    {
-                        int start = Math.Max(0, Convert.ToInt32(arguments[1]) - 1);
-                        value = start >= text.Length ? "" : text.Substring(start, Math.Min(Convert.ToInt32(arguments[2]), text.Length - start));
-                        break;
-                    }
-                case "LEFT": value = text.Substring(0, Math.Min(Convert.ToInt32(arguments[1]), text.Length)); break;
-                case "RIGHT": value = text.Substring(Math.Max(0, text.Length - Convert.ToInt32(arguments[1]))); break;
-                default:
-                    throw new NotSupportedException("The in-memory SQL Server stand-in has no function " + a_function.Function.FullName + ".");
-            }
-            return MemSqlValues.ToType(value, ClrType(a_function.ResultType));
-        }
-
-        private object Arithmetic(DbArithmeticExpression a_arithmetic)
-        {
-            List<object> arguments = a_arithmetic.Arguments.Select(Eval).ToList();
-            if (arguments.Any(a => a == null))
-                return null;
-            Type type = ClrType(a_arithmetic.ResultType);
-            decimal left = Convert.ToDecimal(arguments[0]);
-            decimal right = arguments.Count > 1 ? Convert.ToDecimal(arguments[1]) : 0;
-            bool integral = type != typeof(decimal) && type != typeof(double) && type != typeof(float);
-            decimal result;
-            switch (a_arithmetic.ExpressionKind)
-            {
-                case DbExpressionKind.Plus: result = left + right; break;
-                case DbExpressionKind.Minus: result = left - right; break;
-                case DbExpressionKind.Multiply: result = left * right; break;
-                case DbExpressionKind.Divide: result = integral ? decimal.Truncate(left / right) : left / right; break;
-                case DbExpressionKind.Modulo: result = left % right; break;
-                default: result = -left; break;
-            }
-            return MemSqlValues.ToType(result, type);
+            return count;
         }
     }
 }

@@ -8,7 +8,6 @@ using System.Data.Entity.Core.Common.CommandTrees;
 using System.Data.Entity.Core.Metadata.Edm;
 using System.Globalization;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 
 namespace CALBEREL.Atlas.SqlServer
@@ -17,21 +16,14 @@ namespace CALBEREL.Atlas.SqlServer
     {
         public string FullName;            // "dbo.Name", as SQL Server prints it
         public string[] Columns;
-        public Type[] Types;
-        public bool[] Nullable;
-        public int Identity = -1;
-        public long NextIdentity = 1;
         public string KeyName;
-        public int[] Key = new int[0];
+        public int[] Key;
         public readonly List<KeyValuePair<string, int[]>> UniqueIndexes = new List<KeyValuePair<string, int[]>>();
         public readonly List<object[]> Rows = new List<object[]>();
 
         public int Column(string a_name)
         {
-            int index = Array.FindIndex(Columns, c => string.Equals(c, a_name, StringComparison.OrdinalIgnoreCase));
-            if (index < 0)
-                throw new MemSqlException(207, "Invalid column name '" + a_name + "'.");
-            return index;
+            return Array.FindIndex(Columns, c => string.Equals(c, a_name, StringComparison.OrdinalIgnoreCase));
         }
     }
 
@@ -67,8 +59,8 @@ namespace CALBEREL.Atlas.SqlServer
             lock (s_stores)
             {
                 MemSqlStore store;
-                if (!s_stores.TryGetValue(a_name ?? "", out store))
-                    s_stores[a_name ?? ""] = store = new MemSqlStore(a_name ?? "");
+                if (!s_stores.TryGetValue(a_name, out store))
+                    s_stores[a_name] = store = new MemSqlStore(a_name);
                 return store;
             }
         }
@@ -130,16 +122,6 @@ namespace CALBEREL.Atlas.SqlServer
                 return m_tables.ContainsKey(a_fullName);
         }
 
-        public void DropDatabase()
-        {
-            lock (m_sync)
-            {
-                m_tables.Clear();
-                m_foreignKeys.Clear();
-                Created = false;
-            }
-        }
-
         public MemSqlTable Table(EntitySetBase a_set)
         {
             var set = (EntitySet)a_set;
@@ -150,49 +132,36 @@ namespace CALBEREL.Atlas.SqlServer
         {
             MemSqlTable table;
             if (!m_tables.TryGetValue(a_fullName, out table))
-                throw new MemSqlException(208, "Invalid object name '" + a_fullName + "'.");
+                throw new MemSqlException("Invalid object name '" + a_fullName + "'.");
             return table;
         }
 
         // text: the DDL script and the one raw DELETE ///////////////////////////////////////////////
 
         private static readonly Regex s_createTable = new Regex(@"^CREATE TABLE (?<t>\S+) \((?<body>.*)\)$", RegexOptions.IgnoreCase);
-        private static readonly Regex s_column = new Regex(@"^(?<n>\S+) (?<type>\w+)(\([^)]*\))?(?<id> IDENTITY)?(?<nn> NOT)? NULL$", RegexOptions.IgnoreCase);
+        private static readonly Regex s_column = new Regex(@"^(?<n>\S+) \w+(\([^)]*\))?( NOT)? NULL$", RegexOptions.IgnoreCase);
         private static readonly Regex s_primaryKey = new Regex(@"^CONSTRAINT (?<n>\S+) PRIMARY KEY \((?<c>[^)]*)\)$", RegexOptions.IgnoreCase);
-        private static readonly Regex s_index = new Regex(@"^CREATE (?<u>UNIQUE )?(NONCLUSTERED |CLUSTERED )?INDEX (?<n>\S+) ON (?<t>\S+) \((?<c>[^)]*)\)$", RegexOptions.IgnoreCase);
+        private static readonly Regex s_index = new Regex(@"^CREATE UNIQUE INDEX (?<n>\S+) ON (?<t>\S+) \((?<c>[^)]*)\)$", RegexOptions.IgnoreCase);
         private static readonly Regex s_foreignKey = new Regex(@"^ALTER TABLE (?<t>\S+) ADD CONSTRAINT (?<n>\S+) FOREIGN KEY \((?<c>[^)]*)\) REFERENCES (?<pt>\S+) \((?<pc>[^)]*)\)(?<cascade> ON DELETE CASCADE)?$", RegexOptions.IgnoreCase);
         private static readonly Regex s_delete = new Regex(@"^DELETE FROM (?<t>\S+) WHERE (?<c>[^\s=]+) ?= ?@(?<p>\w+)$", RegexOptions.IgnoreCase);
-
-        private static readonly Dictionary<string, Type> s_storeTypes = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
-        {
-            { "bit", typeof(bool) }, { "tinyint", typeof(byte) }, { "smallint", typeof(short) }, { "int", typeof(int) },
-            { "bigint", typeof(long) }, { "real", typeof(float) }, { "float", typeof(double) }, { "decimal", typeof(decimal) },
-            { "numeric", typeof(decimal) }, { "uniqueidentifier", typeof(Guid) }, { "datetime", typeof(DateTime) },
-            { "datetime2", typeof(DateTime) }, { "date", typeof(DateTime) }, { "time", typeof(TimeSpan) },
-            { "datetimeoffset", typeof(DateTimeOffset) }, { "nvarchar", typeof(string) }, { "varchar", typeof(string) },
-            { "nchar", typeof(string) }, { "char", typeof(string) }, { "varbinary", typeof(byte[]) }, { "binary", typeof(byte[]) },
-        };
 
         private MemSqlDataReader RunText(string a_text, Dictionary<string, object> a_parameters, List<Action> a_undo)
         {
             int affected = 0;
-            foreach (string line in (a_text ?? "").Split('\n'))
+            foreach (string line in a_text.Split('\n'))
             {
                 string statement = Regex.Replace(line, @"\s+", " ").Trim().TrimEnd(';').Trim();
-                if (statement.Length == 0 || statement.StartsWith("--") || statement.Equals("GO", StringComparison.OrdinalIgnoreCase))
+                if (statement.Length == 0)
                     continue;
                 Match match;
                 if ((match = s_createTable.Match(statement)).Success)
                     CreateTable(Name(match.Groups["t"].Value), match.Groups["body"].Value, a_undo);
                 else if ((match = s_index.Match(statement)).Success)
                 {
-                    if (match.Groups["u"].Success)
-                    {
-                        MemSqlTable table = Table(Name(match.Groups["t"].Value));
-                        var index = new KeyValuePair<string, int[]>(Unquote(match.Groups["n"].Value), Columns(table, match.Groups["c"].Value));
-                        table.UniqueIndexes.Add(index);
-                        a_undo.Add(() => table.UniqueIndexes.Remove(index));
-                    }
+                    MemSqlTable table = Table(Name(match.Groups["t"].Value));
+                    var index = new KeyValuePair<string, int[]>(Unquote(match.Groups["n"].Value), Columns(table, match.Groups["c"].Value));
+                    table.UniqueIndexes.Add(index);
+                    a_undo.Add(() => table.UniqueIndexes.Remove(index));
                 }
                 else if ((match = s_foreignKey.Match(statement)).Success)
                 {
@@ -210,10 +179,7 @@ namespace CALBEREL.Atlas.SqlServer
                 {
                     MemSqlTable table = Table(Name(match.Groups["t"].Value));
                     int column = table.Column(Unquote(match.Groups["c"].Value));
-                    object value;
-                    if (!a_parameters.TryGetValue(match.Groups["p"].Value, out value))
-                        throw new MemSqlException(137, "Must declare the scalar variable \"@" + match.Groups["p"].Value + "\".");
-                    value = MemSqlValues.ToType(value, table.Types[column]);
+                    object value = a_parameters[match.Groups["p"].Value];
                     foreach (object[] row in table.Rows.Where(r => MemSqlValues.SqlEquals(r[column], value) == true).ToList())
                     {
                         Delete(table, row, a_undo);
@@ -221,19 +187,15 @@ namespace CALBEREL.Atlas.SqlServer
                     }
                 }
                 else
-                    throw new MemSqlException(102, "The in-memory SQL Server stand-in does not run this statement: " + statement);
+                    throw new MemSqlException("The in-memory SQL Server stand-in does not run this statement: " + statement);
             }
-            return new MemSqlDataReader(new string[0], new Type[0], new List<object[]>(), affected);
+            return new MemSqlDataReader(new List<object[]>(), affected);
         }
 
         private void CreateTable(string a_fullName, string a_body, List<Action> a_undo)
         {
-            if (m_tables.ContainsKey(a_fullName))
-                throw new MemSqlException(2714, "There is already an object named '" + a_fullName.Substring(a_fullName.IndexOf('.') + 1) + "' in the database.");
-            var table = new MemSqlTable { FullName = a_fullName, KeyName = "PK_" + a_fullName };
+            var table = new MemSqlTable { FullName = a_fullName };
             var names = new List<string>();
-            var types = new List<Type>();
-            var nullable = new List<bool>();
             string key = null;
             foreach (string part in SplitTopLevel(a_body))
             {
@@ -244,24 +206,12 @@ namespace CALBEREL.Atlas.SqlServer
                     key = match.Groups["c"].Value;
                 }
                 else if ((match = s_column.Match(part)).Success)
-                {
-                    Type type;
-                    if (!s_storeTypes.TryGetValue(match.Groups["type"].Value, out type))
-                        throw new MemSqlException(2715, "Column, parameter, or variable: Cannot find data type " + match.Groups["type"].Value + ".");
-                    if (match.Groups["id"].Success)
-                        table.Identity = names.Count;
                     names.Add(Unquote(match.Groups["n"].Value));
-                    types.Add(type);
-                    nullable.Add(!match.Groups["nn"].Success);
-                }
                 else
-                    throw new MemSqlException(102, "Incorrect syntax near '" + part + "'.");
+                    throw new MemSqlException("Incorrect syntax near '" + part + "'.");
             }
             table.Columns = names.ToArray();
-            table.Types = types.ToArray();
-            table.Nullable = nullable.ToArray();
-            if (key != null)
-                table.Key = Columns(table, key);
+            table.Key = Columns(table, key);
             m_tables.Add(a_fullName, table);
             a_undo.Add(() => m_tables.Remove(a_fullName));
         }
@@ -293,24 +243,18 @@ namespace CALBEREL.Atlas.SqlServer
             return a_name.Trim().TrimStart('[').TrimEnd(']');
         }
 
-        /// <summary>"[dbo].[X]", "dbo.X" or "X" to "dbo.X".</summary>
+        /// <summary>"[dbo].[X]" (the script) or "dbo.X" (the raw DELETE) to "dbo.X".</summary>
         private static string Name(string a_name)
         {
-            string[] parts = a_name.Split(new[] { "].[" }, StringSplitOptions.None);
-            if (parts.Length == 1)
-                parts = a_name.Split('.');
-            return parts.Length == 1 ? "dbo." + Unquote(parts[0]) : Unquote(parts[0]) + "." + Unquote(parts[1]);
+            string[] parts = a_name.Split('.');
+            return Unquote(parts[0]) + "." + Unquote(parts[1]);
         }
 
         // rows /////////////////////////////////////////////////////////////////////////////////////
 
         public void Insert(MemSqlTable a_table, object[] a_row, List<Action> a_undo)
         {
-            Normalize(a_table, a_row);
-            if (a_table.Identity >= 0 && a_row[a_table.Identity] == null)
-                a_row[a_table.Identity] = a_table.Types[a_table.Identity] == typeof(Guid)
-                    ? (object)Guid.NewGuid()
-                    : MemSqlValues.ToType(a_table.NextIdentity++, a_table.Types[a_table.Identity]);
+            Normalize(a_row);
             Check(a_table, a_row, null, "INSERT");
             a_table.Rows.Add(a_row);
             a_undo.Add(() => a_table.Rows.Remove(a_row));
@@ -318,13 +262,8 @@ namespace CALBEREL.Atlas.SqlServer
 
         public void Update(MemSqlTable a_table, object[] a_old, object[] a_row, List<Action> a_undo)
         {
-            Normalize(a_table, a_row);
+            Normalize(a_row);
             Check(a_table, a_row, a_old, "UPDATE");
-            foreach (MemSqlForeignKey foreignKey in m_foreignKeys.Where(f => f.Principal == a_table))
-            {
-                if (!Same(a_old, foreignKey.PrincipalColumns, a_row, foreignKey.PrincipalColumns) && Referencing(foreignKey, a_old).Any())
-                    throw ReferenceConflict("UPDATE", foreignKey);
-            }
             int index = a_table.Rows.IndexOf(a_old);
             a_table.Rows[index] = a_row;
             a_undo.Add(() =>
@@ -339,8 +278,6 @@ namespace CALBEREL.Atlas.SqlServer
         public void Delete(MemSqlTable a_table, object[] a_row, List<Action> a_undo)
         {
             int index = a_table.Rows.IndexOf(a_row);
-            if (index < 0)
-                return;     // already gone through another cascade path
             a_table.Rows.RemoveAt(index);
             a_undo.Add(() => a_table.Rows.Insert(Math.Min(index, a_table.Rows.Count), a_row));
             foreach (MemSqlForeignKey foreignKey in m_foreignKeys.Where(f => f.Principal == a_table).ToList())
@@ -349,51 +286,40 @@ namespace CALBEREL.Atlas.SqlServer
                 if (dependents.Count == 0)
                     continue;
                 if (!foreignKey.Cascade)
-                    throw ReferenceConflict("DELETE", foreignKey);
+                    throw new MemSqlException("The DELETE statement conflicted with the REFERENCE constraint \"" + foreignKey.Name + "\". The conflict occurred in database \"" +
+                                              m_name + "\", table \"" + foreignKey.Dependent.FullName + "\", column '" + foreignKey.Dependent.Columns[foreignKey.DependentColumns[0]] +
+                                              "'.\r\nThe statement has been terminated.");
                 foreach (object[] dependent in dependents)
                     Delete(foreignKey.Dependent, dependent, a_undo);
             }
         }
 
-        private static void Normalize(MemSqlTable a_table, object[] a_row)
+        private static void Normalize(object[] a_row)
         {
             for (int i = 0; i < a_row.Length; i++)
-                a_row[i] = MemSqlValues.ToType(a_row[i], a_table.Types[i]);
+                a_row[i] = MemSqlValues.Normalize(a_row[i]);
         }
 
         private void Check(MemSqlTable a_table, object[] a_row, object[] a_self, string a_verb)
         {
-            for (int i = 0; i < a_row.Length; i++)
-            {
-                if (a_row[i] == null && !a_table.Nullable[i])
-                    throw new MemSqlException(515, "Cannot insert the value NULL into column '" + a_table.Columns[i] + "', table '" + m_name + "." + a_table.FullName +
-                                                   "'; column does not allow nulls. " + a_verb + " fails.\r\nThe statement has been terminated.");
-            }
-            if (a_table.Key.Length > 0 && a_table.Rows.Any(r => r != a_self && Same(r, a_table.Key, a_row, a_table.Key)))
-                throw new MemSqlException(2627, "Violation of PRIMARY KEY constraint '" + a_table.KeyName + "'. Cannot insert duplicate key in object '" + a_table.FullName +
-                                                "'. The duplicate key value is (" + Values(a_row, a_table.Key) + ").\r\nThe statement has been terminated.");
+            if (a_table.Rows.Any(r => r != a_self && Same(r, a_table.Key, a_row, a_table.Key)))
+                throw new MemSqlException("Violation of PRIMARY KEY constraint '" + a_table.KeyName + "'. Cannot insert duplicate key in object '" + a_table.FullName +
+                                           "'. The duplicate key value is (" + Values(a_row, a_table.Key) + ").\r\nThe statement has been terminated.");
             foreach (KeyValuePair<string, int[]> index in a_table.UniqueIndexes)
             {
                 if (a_table.Rows.Any(r => r != a_self && Same(r, index.Value, a_row, index.Value)))
-                    throw new MemSqlException(2601, "Cannot insert duplicate key row in object '" + a_table.FullName + "' with unique index '" + index.Key +
-                                                    "'. The duplicate key value is (" + Values(a_row, index.Value) + ").\r\nThe statement has been terminated.");
+                    throw new MemSqlException("Cannot insert duplicate key row in object '" + a_table.FullName + "' with unique index '" + index.Key +
+                                               "'. The duplicate key value is (" + Values(a_row, index.Value) + ").\r\nThe statement has been terminated.");
             }
             foreach (MemSqlForeignKey foreignKey in m_foreignKeys.Where(f => f.Dependent == a_table))
             {
                 if (foreignKey.DependentColumns.Any(c => a_row[c] == null) || (a_self != null && Same(a_self, foreignKey.DependentColumns, a_row, foreignKey.DependentColumns)))
                     continue;
                 if (!foreignKey.Principal.Rows.Any(p => Same(p, foreignKey.PrincipalColumns, a_row, foreignKey.DependentColumns)))
-                    throw new MemSqlException(547, "The " + a_verb + " statement conflicted with the FOREIGN KEY constraint \"" + foreignKey.Name + "\". The conflict occurred in database \"" +
-                                                   m_name + "\", table \"" + foreignKey.Principal.FullName + "\", column '" + foreignKey.Principal.Columns[foreignKey.PrincipalColumns[0]] +
-                                                   "'.\r\nThe statement has been terminated.");
+                    throw new MemSqlException("The " + a_verb + " statement conflicted with the FOREIGN KEY constraint \"" + foreignKey.Name + "\". The conflict occurred in database \"" +
+                                              m_name + "\", table \"" + foreignKey.Principal.FullName + "\", column '" + foreignKey.Principal.Columns[foreignKey.PrincipalColumns[0]] +
+                                              "'.\r\nThe statement has been terminated.");
             }
-        }
-
-        private MemSqlException ReferenceConflict(string a_verb, MemSqlForeignKey a_foreignKey)
-        {
-            return new MemSqlException(547, "The " + a_verb + " statement conflicted with the REFERENCE constraint \"" + a_foreignKey.Name + "\". The conflict occurred in database \"" +
-                                            m_name + "\", table \"" + a_foreignKey.Dependent.FullName + "\", column '" + a_foreignKey.Dependent.Columns[a_foreignKey.DependentColumns[0]] +
-                                            "'.\r\nThe statement has been terminated.");
         }
 
         private static IEnumerable<object[]> Referencing(MemSqlForeignKey a_foreignKey, object[] a_principalRow)
@@ -419,29 +345,19 @@ namespace CALBEREL.Atlas.SqlServer
         }
     }
 
-    /// <summary>Value rules of the stand-in: conversion to a column's type and SQL Server-like comparison.</summary>
+    /// <summary>Value rules of the stand-in: how values are stored, and SQL Server-like comparison.</summary>
     internal static class MemSqlValues
     {
-        public static object ToType(object a_value, Type a_type)
+        /// <summary>
+        /// A value as the store keeps it. Values arrive in their columns' CLR types already; SQL Server keeps no
+        /// DateTimeKind (values come back Unspecified), and a byte array is copied so no caller shares it.
+        /// </summary>
+        public static object Normalize(object a_value)
         {
-            if (a_value == null || a_value is DBNull)
-                return null;
-            if (a_type == null || a_type == typeof(object))
-                return a_value;
-            // SQL Server keeps no DateTimeKind: values come back Unspecified.
-            if (a_value is DateTime && a_type == typeof(DateTime))
+            if (a_value is DateTime)
                 return DateTime.SpecifyKind((DateTime)a_value, DateTimeKind.Unspecified);
-            if (a_value.GetType() == a_type)
-                return a_value is byte[] ? ((byte[])a_value).Clone() : a_value;
-            if (a_type == typeof(Guid))
-                return a_value is string ? Guid.Parse((string)a_value) : new Guid((byte[])a_value);
-            if (a_type == typeof(string))
-                return Convert.ToString(a_value, CultureInfo.InvariantCulture);
-            if (a_type == typeof(DateTimeOffset) && a_value is DateTime)
-                return new DateTimeOffset((DateTime)a_value);
-            if (a_type == typeof(TimeSpan) && a_value is string)
-                return TimeSpan.Parse((string)a_value, CultureInfo.InvariantCulture);
-            return Convert.ChangeType(a_value, a_type, CultureInfo.InvariantCulture);
+            var bytes = a_value as byte[];
+            return bytes != null ? bytes.Clone() : a_value;
         }
 
         /// <summary>Orders values; NULL first, strings case-insensitive with trailing blanks ignored.</summary>
@@ -451,25 +367,6 @@ namespace CALBEREL.Atlas.SqlServer
                 return a_left == null ? (a_right == null ? 0 : -1) : 1;
             if (a_left is string && a_right is string)
                 return string.Compare(((string)a_left).TrimEnd(' '), ((string)a_right).TrimEnd(' '), StringComparison.OrdinalIgnoreCase);
-            var leftBytes = a_left as byte[];
-            var rightBytes = a_right as byte[];
-            if (leftBytes != null && rightBytes != null)
-            {
-                for (int i = 0; i < Math.Min(leftBytes.Length, rightBytes.Length); i++)
-                {
-                    if (leftBytes[i] != rightBytes[i])
-                        return leftBytes[i].CompareTo(rightBytes[i]);
-                }
-                return leftBytes.Length.CompareTo(rightBytes.Length);
-            }
-            if (a_left.GetType() != a_right.GetType())
-            {
-                if (IsNumber(a_left) && IsNumber(a_right))
-                    return (a_left is double || a_left is float || a_right is double || a_right is float)
-                        ? Convert.ToDouble(a_left, CultureInfo.InvariantCulture).CompareTo(Convert.ToDouble(a_right, CultureInfo.InvariantCulture))
-                        : Convert.ToDecimal(a_left, CultureInfo.InvariantCulture).CompareTo(Convert.ToDecimal(a_right, CultureInfo.InvariantCulture));
-                a_right = ToType(a_right, a_left.GetType());
-            }
             return ((IComparable)a_left).CompareTo(a_right);
         }
 
@@ -481,26 +378,14 @@ namespace CALBEREL.Atlas.SqlServer
             return Compare(a_left, a_right) == 0;
         }
 
-        /// <summary>A text that is equal for values that GROUP BY and DISTINCT treat as equal.</summary>
+        /// <summary>A text that is equal for values that GROUP BY treats as equal.</summary>
         public static string Key(object a_value)
         {
             if (a_value == null)
                 return "\u0000";
-            var record = a_value as MemSqlRecord;
-            if (record != null)
-                return "(" + string.Join("\u0001", record.Values.Select(Key)) + ")";
             if (a_value is string)
                 return "s" + ((string)a_value).TrimEnd(' ').ToUpperInvariant();
-            if (a_value is byte[])
-                return "b" + Convert.ToBase64String((byte[])a_value);
-            if (IsNumber(a_value))
-                return "n" + Convert.ToDecimal(a_value, CultureInfo.InvariantCulture).ToString("G29", CultureInfo.InvariantCulture);
             return a_value.GetType().Name + Convert.ToString(a_value, CultureInfo.InvariantCulture);
-        }
-
-        private static bool IsNumber(object a_value)
-        {
-            return a_value is byte || a_value is short || a_value is int || a_value is long || a_value is decimal || a_value is double || a_value is float;
         }
     }
 }
