@@ -165,8 +165,11 @@ namespace CALBEREL.Atlas.TeamDesk.Tests
             CCConfigurationUser dropped = Server.NewUser();
             CCConfigurationUser outsider = Server.NewUser();
             CCConfigurationContainer container = Server.NewContainer(kept, dropped);
-            AddContainer(container);
             using var checks = CheckRecorder();
+            AddContainer(container);
+            // The reload's own check comes first (checks are delivered in order); the ones below
+            // are this test's.
+            Assert.NotNull(checks.Next(e => e.Users.Contains(Id(dropped))));
 
             Server.Licenses.OnBranchLicenseDeleted(Id(dropped));
             AssertMissing(Server.Licenses.GetMissingTeamDeskLicenseCountOfUser(dropped.ID, container.ID), 0, 0);
@@ -190,10 +193,11 @@ namespace CALBEREL.Atlas.TeamDesk.Tests
         public void BranchLicenceChangeOfACachedUserIsCheckedAfterTheCollectionTime()
         {
             CCConfigurationUser agent = Server.NewUser();
-            AddContainer(Server.NewContainer(agent));
             using var checks = CheckRecorder();
-            // Empties the check queue, so the change below opens a fresh 30 s window.
-            Server.Licenses.ForceCheckLicense();
+            // The reload after the container's Added event empties the check queue and drops a
+            // reload still pending from the start; once its check has arrived (checks are delivered
+            // in order) the change below opens a fresh 30 s window.
+            AddContainer(Server.NewContainer(agent));
             Assert.NotNull(checks.Next(e => e.Users.Contains(Id(agent))));
 
             Server.Licenses.OnBranchLicenseChanged(Id(agent));
