@@ -150,11 +150,7 @@ namespace CALBEREL.Atlas.TeamDesk
                             using (var ms1 = new MemoryStream())
                             {
                                 WaveFileWriter.WriteWavFileToStream(ms1, resampler);
-                                using (var wfw = new WaveFileWriter(ms1, wavFormatDest))
-                                {
-                                    _res = new byte[ms1.Length];
-                                    _res = ms1.GetBuffer();
-                                }
+                                _res = ms1.ToArray();
                             }
                         }
                     }
@@ -186,11 +182,7 @@ namespace CALBEREL.Atlas.TeamDesk
                         using (var ms1 = new MemoryStream())
                         {
                             WaveFileWriter.WriteWavFileToStream(ms1, resampler);
-                            using (var wfw = new WaveFileWriter(ms1, wavFormatDest))
-                            {
-                                _res = new byte[ms1.Length];
-                                _res = ms1.GetBuffer();
-                            }
+                            _res = ms1.ToArray();
                         }
                     }
                 }

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using CALBEREL.Atlas.ScheduleCollection.Public;
+using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 using Xunit;
 
 namespace CALBEREL.Atlas.TeamDesk.Tests
@@ -179,6 +181,19 @@ namespace CALBEREL.Atlas.TeamDesk.Tests
         }
 
         [Fact]
+        public void UploadedWavAndMp3AreStoredAs8kHz8BitMonoWav()
+        {
+            // 1.5 s of a 440 Hz tone as 44.1 kHz, 16 bit, stereo WAV.
+            using var upload = new MemoryStream();
+            var tone = new SignalGenerator(44100, 2) { Frequency = 440, Gain = 0.5 }.Take(TimeSpan.FromSeconds(1.5));
+            WaveFileWriter.WriteWavFileToStream(upload, tone.ToWaveProvider16());
+            AssertStoredAsTelephoneWav(upload.ToArray(), 1.5, 0.005);
+
+            // 1 s of the same tone as 22.05 kHz mono MP3; the decoder adds the encoder's delay and frame padding.
+            AssertStoredAsTelephoneWav(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "tone.mp3")), 1.0, 0.1);
+        }
+
+        [Fact]
         public void ChangedSoundOfAQueueRaisesSoundUpdated()
         {
             CCConfigurationSound sound = NewSound(ATCallCenterSoundUsage.Secondary, Wav(800, 3));
@@ -265,6 +280,27 @@ namespace CALBEREL.Atlas.TeamDesk.Tests
         {
             Guid id = Guid.NewGuid();
             return new CCConfigurationSound(id) { FileName = id + ".wav", Description = "sound " + id, SoundUsage = a_usage, Content = a_content };
+        }
+
+        private static void AssertStoredAsTelephoneWav(byte[] a_upload, double a_seconds, double a_tolerance)
+        {
+            CCConfigurationSound sound = NewSound(ATCallCenterSoundUsage.SupAnnouncement, a_upload);
+            m_config.AddOrUpdateSound(sound);
+            byte[] stored = m_config.GetSound(sound.ID).Content;
+
+            // The RIFF and data chunk lengths match the stored bytes.
+            int data = Encoding.ASCII.GetString(stored).IndexOf("data", StringComparison.Ordinal);
+            Assert.Equal(stored.Length - 8, BitConverter.ToInt32(stored, 4));
+            Assert.Equal(stored.Length - data - 8, BitConverter.ToInt32(stored, data + 4));
+
+            using var reader = new WaveFileReader(new MemoryStream(stored));
+            Assert.Equal((8000, 8, 1), (reader.WaveFormat.SampleRate, reader.WaveFormat.BitsPerSample, reader.WaveFormat.Channels));
+            Assert.InRange(reader.TotalTime.TotalSeconds, a_seconds - a_tolerance, a_seconds + a_tolerance);
+            // The tone is still there (8-bit silence is 128) and has no click: a 440 Hz tone at half
+            // scale moves at most 22 steps from one sample to the next.
+            byte[] samples = stored.Skip(data + 8).ToArray();
+            Assert.True(samples.Max(b => Math.Abs(b - 128)) > 40);
+            Assert.True(samples.Zip(samples.Skip(1), (a, b) => Math.Abs(a - b)).Max() < 30);
         }
 
         /// <summary>
