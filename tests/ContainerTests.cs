@@ -85,6 +85,7 @@ namespace CALBEREL.Atlas.TeamDesk.Tests
             using var anyUpdated = new Recorder<CCConfigurationEventArgs>(h => Cfg.AnyConfigurationUpdated += h, h => Cfg.AnyConfigurationUpdated -= h);
 
             CCConfigurationContainer sent = plan.Build(name, 1, true, false, default);
+            DateTime sentAt = DateTime.UtcNow;
             Cfg.AddOrUpdateContainer(sent);
 
             Assert.NotNull(anaAdded.Next(e => e.Data.ID == plan.Id));
@@ -93,6 +94,8 @@ namespace CALBEREL.Atlas.TeamDesk.Tests
 
             CCConfigurationContainer stored = Cfg.GetContainer(plan.Id);
             Assert.Equal(name, stored.Name);
+            // The creation time is stored in whole seconds.
+            Assert.InRange(stored.CreatedUTC, sentAt.AddSeconds(-1), DateTime.UtcNow);
             Assert.Equal(new[] { plan.U1.ID, plan.U2.ID, plan.U3.ID }.OrderBy(x => x), stored.Users.Select(u => u.ID).OrderBy(x => x));
             Assert.True(stored.Users.Single(u => u.ID == plan.U2.ID).HasSupervisorRole);
             CCConfigurationQueue q1 = stored.Queues.Single(q => q.ID == plan.Q1);

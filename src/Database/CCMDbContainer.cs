@@ -164,12 +164,14 @@ namespace CALBEREL.Atlas.TeamDesk.Database
       {
         throw new ArgumentNullException("a_target");
       }
-      // The key is written only on a full copy, so an update keeps the target's existing key.
+      // The key and the creation time are written only on a full copy, so an update keeps the
+      // target's existing ones.
       if (a_fullCopy)
       {
         a_target.ContainerId = ID;
+        a_target.Created = CreatedUTC;
       }
-      // CreatedUTC, users and queues are not written, so the target keeps its own values for them.
+      // Users and queues are not written, so the target keeps its own values for them.
       a_target.Name = Name;
       a_target.Description = Description;
       a_target.IsActive = IsActiveCallCenter;

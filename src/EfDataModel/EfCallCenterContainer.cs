@@ -34,9 +34,6 @@ namespace CALBEREL.Atlas.EfDataModel
         /// </summary>
         public EfCallCenterContainer()
         {
-            // The module's Refresh never writes Created, so a new row would otherwise carry
-            // DateTime.MinValue, which SQL Server's datetime column rejects.
-            Created = DateTime.UtcNow;
             // CCMDbContainer throws on null lists, and EF adds loaded rows to the existing lists.
             Queues = new List<EfCallCenterQueue>();
             Users = new List<EfCallCenterContainerUsers>();
