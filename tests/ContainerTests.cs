@@ -272,6 +272,17 @@ namespace CALBEREL.Atlas.TeamDesk.Tests
             again.Name = container.Name;
             Cfg.AddOrUpdateContainer(again);
             Assert.Equal(container.Name, Cfg.GetContainer(again.ID).Name);
+
+            // A container named after another one's id keeps that one from being renamed on
+            // removal; the failed removal leaves it with its queue.
+            CCConfigurationContainer blocked = Server.NewContainer(Server.NewUser());
+            Guid q3 = Server.AddQueue(blocked, "Three").ID;
+            Cfg.AddOrUpdateContainer(blocked);
+            CCConfigurationContainer named = Server.NewContainer(Server.NewUser());
+            named.Name = blocked.ID.ToString();
+            Cfg.AddOrUpdateContainer(named);
+            Assert.ThrowsAny<Exception>(() => Cfg.RemoveContainer(blocked.ID));
+            Assert.Equal(q3, Cfg.GetContainer(blocked.ID).Queues.Single().ID);
         }
 
         [Fact]

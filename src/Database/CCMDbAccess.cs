@@ -39,9 +39,13 @@ namespace CALBEREL.Atlas.TeamDesk.Database
 
         public override void RemoveContainer(System.Guid a_containerID, string a_changingUserName)
         {
+            // One transaction for the queue delete and the container update, so a failed update
+            // takes the delete back.
             using (var ctx = CreateDbContext())
+            using (var transaction = ctx.Database.BeginTransaction())
             {
                 RemoveContainer(ctx, a_containerID, a_changingUserName);
+                transaction.Commit();
             }
         }
 

@@ -168,8 +168,8 @@ namespace CALBEREL.Atlas.TeamDesk.Database
             try
             {
                 // Queue rows of the container are deleted by raw SQL before the container row is
-                // marked deleted. This statement runs on its own, outside SaveChanges, so if the
-                // later save fails the queues stay deleted.
+                // marked deleted. This statement runs outside SaveChanges, so the callers run both
+                // in one transaction, and a failed save takes the delete back.
                 a_dbContext.Database.ExecuteSqlCommand("DELETE FROM dbo.EfCallCenterQueue WHERE ContainerId=@coId",
                                                             new SqlParameter("@coId", a_containerID));
 
