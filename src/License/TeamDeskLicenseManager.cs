@@ -425,16 +425,19 @@ namespace CALBEREL.Atlas.TeamDesk.License
             try
             {
                 HashSet<Guid> users;
+                List<Guid> userList;
                 lock (m_lockCacheContainerToUser)
                 {
                     if (!m_cacheContainerToUser.TryGetValue(a_containerGuid, out users) || (users is null))
                     {
                         return ret;
                     }
+                    // The set is copied to a list under the lock, because OnBranchLicenseDeleted
+                    // removes users from it; counting then runs outside the container lock.
+                    userList = users.ToList();
                 }
 
-                // The set is copied to a list so counting can run outside the container lock.
-                return PrivGetMissingTeamDeskLicenseCount(users.ToList());
+                return PrivGetMissingTeamDeskLicenseCount(userList);
             }
             catch (Exception ex)
             {
@@ -482,6 +485,9 @@ namespace CALBEREL.Atlas.TeamDesk.License
                 {
                     return 0;
                 }
+                // Walked as a copy taken under the lock, because OnBranchLicenseDeleted removes
+                // users from the set.
+                users = new HashSet<Guid>(users);
             }
 
             var lockedUsersCount = 0;
