@@ -46,9 +46,8 @@ namespace CALBEREL.Atlas.TeamDesk
                         // values pass: "=1" gives key "" with value "1".
                         if (keyValuePair.Count() == 2)
                         {
-                            // The dictionary is created on the first valid pair only, so a string
-                            // made only of ';' (e.g. ";;") returns true while a_dictionary stays
-                            // null.
+                            // The dictionary is created on the first valid pair; a string made only
+                            // of ';' (e.g. ";;") gets an empty one below.
                             if (null == a_dictionary)
                             {
                                 a_dictionary = new ConcurrentDictionary<string, string>();
@@ -69,6 +68,7 @@ namespace CALBEREL.Atlas.TeamDesk
                         }
                     }
 
+                    a_dictionary = a_dictionary ?? new ConcurrentDictionary<string, string>();
                     return true;
                 }
                 else

@@ -104,7 +104,7 @@ namespace CALBEREL.Atlas.TeamDesk.Configuration {
                             if (ext.TryGetValue(TimeZoneInfoID, out var tziID)) {
                                 // FindSystemTimeZoneById throws for an ID unknown to the system.
                                 // That lands in the catch below and drops the whole schedule.
-                                result.SetTimeZone(TimeZoneInfo.FindSystemTimeZoneById(tziID));
+                                result.SetTimeZone(timeZone = TimeZoneInfo.FindSystemTimeZoneById(tziID));
                             }
                         }
                     }

@@ -139,9 +139,9 @@ namespace CALBEREL.Atlas.TeamDesk.Database
             ID = Guid.NewGuid();
             Name = "";
             Description = "";
-            // New records start with Start and End both equal to the current local time, not
+            // New records start with Start and End both equal to the current UTC time, not
             // MinValue. They are therefore stored as non-null values.
-            DateTime min = DateTime.Now;
+            DateTime min = DateTime.UtcNow;
             Start = min;
             End = min;
             Annual = false;

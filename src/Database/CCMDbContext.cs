@@ -46,7 +46,7 @@ namespace CALBEREL.Atlas.TeamDesk.Database
 
         public static CCMDbContext Create(ATDataConnection aDbConnection, bool aContextOwnsDbConnection = true)
         {
-            // Reads the static once into a local, so both checks below test this one snapshot.
+            // The static is read again under the lock, where Initialize may have just set it.
             CCMDbContext locContext = CCMDbContext._context;
             if (locContext != null)
             {
@@ -54,7 +54,7 @@ namespace CALBEREL.Atlas.TeamDesk.Database
             }
             lock (Sync)
             {
-                if (locContext != null)
+                if (CCMDbContext._context != null)
                 {
                     return new CCMDbContext(aDbConnection, aContextOwnsDbConnection);
                 }
@@ -83,7 +83,7 @@ namespace CALBEREL.Atlas.TeamDesk.Database
             {
                 lock (Sync)
                 {
-                    if (locContext != null)
+                    if (CCMDbContext._context != null)
                     {
                         return true;
                     }
