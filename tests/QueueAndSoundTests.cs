@@ -72,7 +72,7 @@ namespace CALBEREL.Atlas.TeamDesk.Tests
             CCConfigurationContainer first = Server.NewContainer(user, Server.NewUser());
             Server.AddQueue(first, "Sales");
             CCConfigurationContainer second = Server.NewContainer(user);
-            // A soft-deleted container keeps its user rows until the next start (GAPS §7.2 B1).
+            // A soft-deleted container keeps its user rows until the next start.
             CCConfigurationContainer deleted = Server.NewContainer(user);
             foreach (CCConfigurationContainer container in new[] { first, second, deleted })
             {
@@ -130,7 +130,7 @@ namespace CALBEREL.Atlas.TeamDesk.Tests
             Assert.Equal(ATCallCenterQueueStrategy.RoundRobin, read.DistributionStrategy);
             Assert.Equal(5, read.MaxMissedCalls);
 
-            // All agents of a level ring at once, so no missed call is held against one (GAPS §7.2 B4).
+            // All agents of a level ring at once, so no missed call is held against one.
             m_config.QueueChangeStrategy(container.ID, queue.ID, ATCallCenterQueueStrategy.CircularRingingAllInLevel);
             read = m_config.GetContainer(container.ID).Queues.Single();
             Assert.Equal(ATCallCenterQueueStrategy.CircularRingingAllInLevel, read.DistributionStrategy);

@@ -8,7 +8,7 @@ namespace CALBEREL.Atlas.TeamDesk.Tests
 {
     /// <summary>
     /// Global settings, operation exclusions, operation times, queue defaults and the enum maps
-    /// (issue 5, jobs 8-10), through the configuration manager as the server calls it.
+    /// through the configuration manager as the server calls it.
     /// </summary>
     public class SettingsAndExclusionTests
     {
