@@ -62,20 +62,18 @@ namespace CALBEREL.Atlas.TeamDesk.Database
                 throw new ArgumentNullException(nameof(a_containerID));
             }
 
-            var containerId = a_containerID;
-
             using (var ctx = CreateDbContext())
             {
                 try
                 {
                     // The q != null test is translated to SQL and never excludes a row; only the
                     // ID and the Deleted flag filter.
-                    var efContainer = ctx.DsCallCenterContainers.EmReadFirstNoTracking(q => (q != null && q.ContainerId == containerId && !q.Deleted));
+                    var efContainer = ctx.DsCallCenterContainers.EmReadFirstNoTracking(q => (q != null && q.ContainerId == a_containerID && !q.Deleted));
                     return (efContainer != null);
                 }
                 catch (Exception e)
                 {
-                    Log.Config.WARNING(() => $"Failed to retrieve container {containerId}, error {e.Message}");
+                    Log.Config.WARNING(() => $"Failed to retrieve container {a_containerID}, error {e.Message}");
                 }
             }
 
@@ -195,19 +193,16 @@ namespace CALBEREL.Atlas.TeamDesk.Database
                 throw new ArgumentNullException(nameof(a_queueID));
             }
 
-            var queueId = a_queueID;
-
             using (var ctx = CreateDbContext())
             {
                 try
                 {
-                    var efQueue = ctx.DsCallCenterQueues.EmReadFirstNoTracking(q => (q != null && q.QueueId.Equals(queueId)));
-                    // default of a reference type is null, so this is a plain null check.
-                    return (efQueue != default(EfCallCenterQueue));
+                    var efQueue = ctx.DsCallCenterQueues.EmReadFirstNoTracking(q => (q != null && q.QueueId.Equals(a_queueID)));
+                    return (efQueue != null);
                 }
                 catch (Exception e)
                 {
-                    Log.Config.WARNING(() => $"Failed to retrieve queue {queueId}, error {e.Message}");
+                    Log.Config.WARNING(() => $"Failed to retrieve queue {a_queueID}, error {e.Message}");
                 }
             }
 
@@ -284,13 +279,11 @@ namespace CALBEREL.Atlas.TeamDesk.Database
                 throw new ArgumentNullException(nameof(a_queueOperationExclusionID));
             }
 
-            var queueOperationExclusionID = a_queueOperationExclusionID;
-
             using (var ctx = CreateDbContext())
             {
                 try
                 {
-                    var efQueueOperationExclusion = ctx.DsCallCenterOperationExclusions.EmReadFirstNoTracking(x => (x != null && x.OperationExclusionID.Equals(queueOperationExclusionID)));
+                    var efQueueOperationExclusion = ctx.DsCallCenterOperationExclusions.EmReadFirstNoTracking(x => (x != null && x.OperationExclusionID.Equals(a_queueOperationExclusionID)));
                     if (efQueueOperationExclusion != null)
                     {
                         return true;
@@ -298,7 +291,7 @@ namespace CALBEREL.Atlas.TeamDesk.Database
                 }
                 catch (Exception e)
                 {
-                    Log.Config.WARNING(() => $"Failed to retrieve queue operation exclusion {queueOperationExclusionID}, error {e.Message}");
+                    Log.Config.WARNING(() => $"Failed to retrieve queue operation exclusion {a_queueOperationExclusionID}, error {e.Message}");
                 }
             }
 
@@ -316,16 +309,14 @@ namespace CALBEREL.Atlas.TeamDesk.Database
                 throw new ArgumentNullException(nameof(a_queueID));
             }
 
-            var queueID = a_queueID;
-
             using (var ctx = CreateDbContext())
             {
                 try
                 {
-                    var efQueueOperationExclusions = ctx.DsCallCenterOperationExclusions.EmQueryNoTracking(x => (x != null && x.QueueID.Equals(queueID)));
+                    var efQueueOperationExclusions = ctx.DsCallCenterOperationExclusions.EmQueryNoTracking(x => (x != null && x.QueueID.Equals(a_queueID)));
                     if (efQueueOperationExclusions != null)
                     {
-                        return Convert(efQueueOperationExclusions, efExclusions => new CCMDbOperationExclusion(efExclusions));
+                        return Convert(efQueueOperationExclusions, efExclusion => new CCMDbOperationExclusion(efExclusion));
                     }
                 }
                 catch (Exception ex)
@@ -374,11 +365,11 @@ namespace CALBEREL.Atlas.TeamDesk.Database
 
         // Queue Agent(s) //
 
-        public override void AddOrUpdateQueueAgent(CCMDbQueueAgent a_dbQueueUser, string a_changingUserName)
+        public override void AddOrUpdateQueueAgent(CCMDbQueueAgent a_dbQueueAgent, string a_changingUserName)
         {
             using (var ctx = CreateDbContext())
             {
-                AddOrUpdateQueueAgent(ctx, a_dbQueueUser, a_changingUserName);
+                AddOrUpdateQueueAgent(ctx, a_dbQueueAgent, a_changingUserName);
             }
         }
 
@@ -440,26 +431,23 @@ namespace CALBEREL.Atlas.TeamDesk.Database
                 throw new ArgumentNullException(nameof(a_soundID));
             }
 
-            var soundID = a_soundID;
-
             using (var ctx = CreateDbContext())
             {
                 try
                 {
-                    var efSounds = ctx.DsCallCenterSounds;
                     var efSound = (
-                    from q in ctx.DsCallCenterSounds where q.SoundId.Equals(soundID)
+                    from q in ctx.DsCallCenterSounds where q.SoundId.Equals(a_soundID)
                     select q).SingleOrDefault();
 
                     if (efSound != null)
                     {
                         // Attach is needed only if this query is treated as untracked; the
                         // collection load after it requires the entity to be known to the context.
-                        efSounds.Attach(efSound);
+                        ctx.DsCallCenterSounds.Attach(efSound);
 
                         // Need this in order to set QueueID of QueueSound
                         (from qa in ctx.Entry(efSound).Collection(c => c.SoundUsages).Query()
-                            where (qa.SoundId == soundID) select qa).ToList();
+                            where (qa.SoundId == a_soundID) select qa).ToList();
 
                         return new CCMDbSound(efSound);
                     }
@@ -578,20 +566,16 @@ namespace CALBEREL.Atlas.TeamDesk.Database
                 throw new ArgumentNullException(nameof(a_ID));
             }
 
-            var id = a_ID;
-
             using (var ctx = CreateDbContext())
             {
                 try
                 {
                     var efOperationExclusion = (
                     from q in ctx.DsOperationExclusions
-                    where q.ID.Equals(id)
+                    where q.ID.Equals(a_ID)
                     select q).SingleOrDefault();
 
-                    // default of the entity class is null; no row gives null rather than an
-                    // exception.
-                    if (efOperationExclusion != default(EfOperationExclusions))
+                    if (efOperationExclusion != null)
                     {
                         return new ATDbOperationExclusion(efOperationExclusion);
                     }
@@ -622,13 +606,11 @@ namespace CALBEREL.Atlas.TeamDesk.Database
                 throw new ArgumentNullException(nameof(a_settingId));
             }
 
-            var settingId = a_settingId;
-
             using (var ctx = CreateDbContext())
             {
                 try
                 {
-                    var efGlobalSetting = ctx.DsCallCenterGlobalSettings.EmReadFirstNoTracking(x => x != null && x.SettingId.Equals(settingId));
+                    var efGlobalSetting = ctx.DsCallCenterGlobalSettings.EmReadFirstNoTracking(x => x != null && x.SettingId.Equals(a_settingId));
                     if (efGlobalSetting != null)
                     {
                         return new CCMDbGlobalSetting(efGlobalSetting);
@@ -656,25 +638,25 @@ namespace CALBEREL.Atlas.TeamDesk.Database
         /// Null input gives null, and null elements are skipped, so the result may be shorter than
         /// the input.
         /// </summary>
-        private List<TOut> Convert<TOut, TIn>(List<TIn> a_efUsers, Func<TIn, TOut> conversionFunc)
+        private List<TOut> Convert<TOut, TIn>(List<TIn> a_efItems, Func<TIn, TOut> conversionFunc)
            where TOut : class
            where TIn : class
         {
-            if (a_efUsers == null)
+            if (a_efItems == null)
             {
                 return null;
             }
 
-            var o_Result = new List<TOut>();
-            foreach (var efUser in a_efUsers)
+            var result = new List<TOut>();
+            foreach (var efItem in a_efItems)
             {
-                if (efUser != null)
+                if (efItem != null)
                 {
-                    var dbUser = conversionFunc(efUser);
-                    o_Result.Add(dbUser);
+                    var dbItem = conversionFunc(efItem);
+                    result.Add(dbItem);
                 }
             }
-            return o_Result;
+            return result;
         }
 
         /// <summary>

@@ -6,7 +6,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using CALBEREL.Atlas.EfDataModel;
 using CALBEREL.Atlas.ResX;
-using CALBEREL.Atlas.TeamDesk.Database;
 
 namespace CALBEREL.Atlas.TeamDesk.Database
 {
@@ -39,7 +38,7 @@ namespace CALBEREL.Atlas.TeamDesk.Database
         public abstract void RemoveContainerUser(Guid a_containerID, Guid a_userID, string a_changingUserName);
         public abstract CCMDbContainerUser GetContainerUser(Guid a_containerID, Guid a_userID);
 
-        public abstract void AddOrUpdateQueueAgent(CCMDbQueueAgent a_dbQueueUser, string a_changingUserName);
+        public abstract void AddOrUpdateQueueAgent(CCMDbQueueAgent a_dbQueueAgent, string a_changingUserName);
         public abstract void RemoveQueueAgent(Guid a_containerID, Guid a_userID, Guid a_queueID, string a_changingUserName);
         public abstract CCMDbQueueAgent GetQueueAgent(Guid a_containerID, Guid a_userID, Guid a_queueID);
 
@@ -54,7 +53,7 @@ namespace CALBEREL.Atlas.TeamDesk.Database
         public abstract CCMDbQueueForwarding GetQueueForwarding(Guid a_ID);
 
         public abstract void AddOrUpdateOperationExclusion(ATDbOperationExclusion a_dbOperationExclusion);
-        public abstract void RemoveOperationExclusion(Guid a_ID, bool a_justIfNoteUsed = false);
+        public abstract void RemoveOperationExclusion(Guid a_ID, bool a_justIfNotUsed = false);
 
         public abstract void AddOrUpdateGlobalSetting(CCMDbGlobalSetting a_dbGlobalSetting);
 
@@ -201,11 +200,10 @@ namespace CALBEREL.Atlas.TeamDesk.Database
             if (Guid.Empty.Equals(a_containerID))
                 throw new ArgumentNullException(nameof(a_containerID));
 
-            Guid id = a_containerID;
             try
             {
                 DbSet<EfCallCenterContainer> dbSet = a_dbContext.DsCallCenterContainers;
-                EfCallCenterContainer eo = dbSet.EmReadFirstNoTracking( q => q != null && q.ContainerId == id && q.Deleted == false);
+                EfCallCenterContainer eo = dbSet.EmReadFirstNoTracking( q => q != null && q.ContainerId == a_containerID && q.Deleted == false);
                 if (eo != null)
                 {
                     // The entity was read without tracking, so it is attached before its
@@ -236,9 +234,9 @@ namespace CALBEREL.Atlas.TeamDesk.Database
                             }
                         }
                     }
-                    // Returns null when the container is missing or soft-deleted.
                     return new CCMDbContainer(eo);
                 }
+                // Returns null when the container is missing or soft-deleted.
                 return null;
             }
             catch (Exception ex)
@@ -318,16 +316,12 @@ namespace CALBEREL.Atlas.TeamDesk.Database
             if (Guid.Empty.Equals(a_queueID))
                 throw new ArgumentNullException(nameof(a_queueID));
 
-            Guid id = a_queueID;
-            // Never true, because an empty ID has already thrown above.
-            if (Guid.Empty == id)
-                return null;
             try
             {
                 DbSet<EfCallCenterQueue> dbSet = a_dbContext.DsCallCenterQueues;
                 // SingleOrDefault throws if more than one row has this queue ID; the exception is
                 // wrapped below.
-                EfCallCenterQueue eq = a_dbContext.DsCallCenterQueues.Where(q => q.QueueId.Equals(id)).SingleOrDefault();
+                EfCallCenterQueue eq = a_dbContext.DsCallCenterQueues.Where(q => q.QueueId.Equals(a_queueID)).SingleOrDefault();
                 if (eq != null)
                 {
                     dbSet.Attach(eq); //for lazy loading.
@@ -340,11 +334,11 @@ namespace CALBEREL.Atlas.TeamDesk.Database
                     //
                     // Manualy loading because of the security tables fail
                     //
-                    a_dbContext.Entry(eq).Collection(c => c.Agents).Query().Where(qa => qa.QueueId == id).ToList();
-                    a_dbContext.Entry(eq).Collection(c => c.OperationTimes).Query().Where(ot => ot.QueueId == id).ToList();
-                    a_dbContext.Entry(eq).Collection(c => c.OperationExclusions).Query().Where(oe => oe.QueueID == id).ToList();
-                    a_dbContext.Entry(eq).Collection(c => c.Sounds).Query().Where(qa => qa.QueueId == id).ToList();
-                    a_dbContext.Entry(eq).Collection(c => c.Forwardings).Query().Where(qa => qa.OwnerQueueID == id).ToList();
+                    a_dbContext.Entry(eq).Collection(c => c.Agents).Query().Where(qa => qa.QueueId == a_queueID).ToList();
+                    a_dbContext.Entry(eq).Collection(c => c.OperationTimes).Query().Where(ot => ot.QueueId == a_queueID).ToList();
+                    a_dbContext.Entry(eq).Collection(c => c.OperationExclusions).Query().Where(oe => oe.QueueID == a_queueID).ToList();
+                    a_dbContext.Entry(eq).Collection(c => c.Sounds).Query().Where(qa => qa.QueueId == a_queueID).ToList();
+                    a_dbContext.Entry(eq).Collection(c => c.Forwardings).Query().Where(qa => qa.OwnerQueueID == a_queueID).ToList();
 
                     // Agents and sounds are loaded above in any case; a_deep only adds their
                     // referenced sound and container user.
@@ -390,9 +384,8 @@ namespace CALBEREL.Atlas.TeamDesk.Database
                 throw new ArgumentNullException(nameof(a_dbContext));
             if (a_dbOperationTime == null)
                 throw new ArgumentNullException(nameof(a_dbOperationTime));
-            // The ID is read but not checked, so an empty ID is accepted here, unlike in the other
+            // The ID is not checked, so an empty ID is accepted here, unlike in the other
             // add-or-update methods.
-            _ = a_dbOperationTime.ID;
             if (String.IsNullOrWhiteSpace(a_changingUserName))
                 throw new ArgumentNullException(nameof(a_changingUserName));
 
@@ -454,10 +447,9 @@ namespace CALBEREL.Atlas.TeamDesk.Database
             if (Guid.Empty.Equals(a_operationTimeID))
                 throw new ArgumentNullException(nameof(a_operationTimeID));
 
-            Guid id = a_operationTimeID;
             try
             {
-                EfCallCenterOperationTimes eot = a_dbContext.DsCallCenterOperationTimes.EmReadFirstNoTracking(q => q != null && q.OperationTimesId.Equals(id));
+                EfCallCenterOperationTimes eot = a_dbContext.DsCallCenterOperationTimes.EmReadFirstNoTracking(q => q != null && q.OperationTimesId.Equals(a_operationTimeID));
                 if (eot != null)
                     return new CCMDbOperationTime(eot);
             }
@@ -474,10 +466,8 @@ namespace CALBEREL.Atlas.TeamDesk.Database
             if (a_dbQueueOperationExclusion == null)
                 throw new ArgumentNullException(nameof(a_dbQueueOperationExclusion));
 
-            // Both IDs are read but not checked for empty. This method neither takes a changing
+            // Neither ID is checked for empty. This method neither takes a changing
             // user name nor stamps any container.
-            _ = a_dbQueueOperationExclusion.QueueID;
-            _ = a_dbQueueOperationExclusion.OperationExclusionID;
 
             try
             {
@@ -539,11 +529,9 @@ namespace CALBEREL.Atlas.TeamDesk.Database
             if (Guid.Empty.Equals(a_queueOperationExclusionID))
                 throw new ArgumentNullException(nameof(a_queueOperationExclusionID));
 
-            Guid id1 = a_queueOperationExclusionID;
-            Guid id2 = a_queueID;
             try
             {
-                EfCallCenterOperationExclusions eoe = a_dbContext.DsCallCenterOperationExclusions.EmReadFirstNoTracking(x => x != null && ((x.OperationExclusionID.Equals(id1)) && (x.QueueID.Equals(id2))));
+                EfCallCenterOperationExclusions eoe = a_dbContext.DsCallCenterOperationExclusions.EmReadFirstNoTracking(x => x != null && ((x.OperationExclusionID.Equals(a_queueOperationExclusionID)) && (x.QueueID.Equals(a_queueID))));
                 if (eoe != null)
                     return new CCMDbOperationExclusion(eoe);
             }
@@ -627,11 +615,9 @@ namespace CALBEREL.Atlas.TeamDesk.Database
             if (Guid.Empty.Equals(a_userID))
                 throw new ArgumentNullException(nameof(a_userID));
 
-            Guid id1 = a_containerID;
-            Guid id2 = a_userID;
             try
             {
-                EfCallCenterContainerUsers ecu = a_dbContext.DsCallCenterContainerUsers.EmReadFirstNoTracking(q => ( q != null && q.ContainerId == id1 && q.UserId == id2));
+                EfCallCenterContainerUsers ecu = a_dbContext.DsCallCenterContainerUsers.EmReadFirstNoTracking(q => ( q != null && q.ContainerId == a_containerID && q.UserId == a_userID));
                 if (ecu != null)
                     return new CCMDbContainerUser(ecu);
             }
@@ -641,18 +627,18 @@ namespace CALBEREL.Atlas.TeamDesk.Database
         }
 
         //-----------------------------------------------------------------------------
-        protected void AddOrUpdateQueueAgent(CCMDbContext a_dbContext, CCMDbQueueAgent a_dbQueueUser, string a_changingUserName)
+        protected void AddOrUpdateQueueAgent(CCMDbContext a_dbContext, CCMDbQueueAgent a_dbQueueAgent, string a_changingUserName)
         {
             if (a_dbContext == null)
                 throw new ArgumentNullException(nameof(a_dbContext));
-            if (a_dbQueueUser == null)
-                throw new ArgumentNullException(nameof(a_dbQueueUser));
-            if (Guid.Empty.Equals(a_dbQueueUser.ContainerID))
-                throw new ArgumentNullException(nameof(a_dbQueueUser.ContainerID));
-            if (Guid.Empty.Equals(a_dbQueueUser.UserID))
-                throw new ArgumentNullException(nameof(a_dbQueueUser.UserID));
-            if (Guid.Empty.Equals(a_dbQueueUser.QueueID))
-                throw new ArgumentNullException(nameof(a_dbQueueUser.QueueID));
+            if (a_dbQueueAgent == null)
+                throw new ArgumentNullException(nameof(a_dbQueueAgent));
+            if (Guid.Empty.Equals(a_dbQueueAgent.ContainerID))
+                throw new ArgumentNullException(nameof(a_dbQueueAgent.ContainerID));
+            if (Guid.Empty.Equals(a_dbQueueAgent.UserID))
+                throw new ArgumentNullException(nameof(a_dbQueueAgent.UserID));
+            if (Guid.Empty.Equals(a_dbQueueAgent.QueueID))
+                throw new ArgumentNullException(nameof(a_dbQueueAgent.QueueID));
             if (String.IsNullOrWhiteSpace(a_changingUserName))
                 throw new ArgumentNullException(nameof(a_changingUserName));
 
@@ -661,15 +647,15 @@ namespace CALBEREL.Atlas.TeamDesk.Database
                 DbSet<EfCallCenterQueueAgents> dbSet = a_dbContext.DsCallCenterQueueAgents;
                 // An agent row is keyed by container, user and queue together; the same user can
                 // be an agent on several queues.
-                EfCallCenterQueueAgents eqa = dbSet.EmReadFirst(q => q != null && q.ContainerId == a_dbQueueUser.ContainerID && q.UserId == a_dbQueueUser.UserID && q.QueueId == a_dbQueueUser.QueueID);
+                EfCallCenterQueueAgents eqa = dbSet.EmReadFirst(q => q != null && q.ContainerId == a_dbQueueAgent.ContainerID && q.UserId == a_dbQueueAgent.UserID && q.QueueId == a_dbQueueAgent.QueueID);
                 if (eqa != null)
                 {
-                    a_dbQueueUser.Refresh(eqa);
+                    a_dbQueueAgent.Refresh(eqa);
                 }
                 else
                 {
 
-                    eqa = a_dbQueueUser.Convert();
+                    eqa = a_dbQueueAgent.Convert();
                     dbSet.Add(eqa);
                 }
                 //-----
@@ -724,14 +710,11 @@ namespace CALBEREL.Atlas.TeamDesk.Database
             if (Guid.Empty.Equals(a_queueID))
                 throw new ArgumentNullException(nameof(a_queueID));
 
-            Guid id1 = a_containerID;
-            Guid id2 = a_userID;
-            Guid id3 = a_queueID;
             try
             {
                 DbSet<EfCallCenterQueueAgents> dbSet = a_dbContext.DsCallCenterQueueAgents;
                 // ContainerUser is passed to the read and is also loaded explicitly after Attach.
-                EfCallCenterQueueAgents eqa = dbSet.EmReadFirstNoTracking(q => q != null && q.ContainerId == id1 && q.UserId == id2 && q.QueueId == id3,
+                EfCallCenterQueueAgents eqa = dbSet.EmReadFirstNoTracking(q => q != null && q.ContainerId == a_containerID && q.UserId == a_userID && q.QueueId == a_queueID,
                                                                             q =>q.ContainerUser);
                 if (eqa != null)
                 {
@@ -871,13 +854,10 @@ namespace CALBEREL.Atlas.TeamDesk.Database
             if (Guid.Empty.Equals(a_soundID))
                 throw new ArgumentNullException(nameof(a_soundID));
 
-            Guid id1 = a_queueID;
-            Guid id2 = a_soundID;
-            int u = (int)a_usage;
             try
             {
                 DbSet<EfCallCenterQueueSounds> dbSet = a_dbContext.DsCallCenterQueueSounds;
-                EfCallCenterQueueSounds eqo = dbSet.EmReadFirstNoTracking(q => q != null && q.QueueId == id1 && q.SoundId == id2 && q.Usage == u,
+                EfCallCenterQueueSounds eqo = dbSet.EmReadFirstNoTracking(q => q != null && q.QueueId == a_queueID && q.SoundId == a_soundID && q.Usage == (int)a_usage,
                                                                             q=>q.Sound);
                 if (eqo != null)
                 {
@@ -962,12 +942,11 @@ namespace CALBEREL.Atlas.TeamDesk.Database
             if (Guid.Empty.Equals(a_ID))
                 throw new ArgumentNullException(nameof(a_ID));
 
-            Guid id = a_ID;
             try
             {
-                EfCallCenterQueueForwardings efoex = a_dbContext.DsCallCenterQueueForwardings.EmReadFirstNoTracking(x => x != null && x.ID.Equals(id));
-                if (efoex != null)
-                    return new CCMDbQueueForwarding(efoex);
+                EfCallCenterQueueForwardings eqf = a_dbContext.DsCallCenterQueueForwardings.EmReadFirstNoTracking(x => x != null && x.ID.Equals(a_ID));
+                if (eqf != null)
+                    return new CCMDbQueueForwarding(eqf);
             }
             catch (Exception ex)
             { throw new InvalidOperationException("GetQueueForwarding failed", ex); }
@@ -1005,7 +984,7 @@ namespace CALBEREL.Atlas.TeamDesk.Database
         }
 
         //-----------------------------------------------------------------------------
-        protected void RemoveOperationExclusion(CCMDbContext a_dbContext, Guid a_ID, bool a_justIfNoteUsed = false)
+        protected void RemoveOperationExclusion(CCMDbContext a_dbContext, Guid a_ID, bool a_justIfNotUsed = false)
         {
             if (a_dbContext == null)
                 throw new ArgumentNullException(nameof(a_dbContext));
@@ -1016,7 +995,7 @@ namespace CALBEREL.Atlas.TeamDesk.Database
             {
                 // When set, an exclusion still linked to any queue is kept and the method returns
                 // silently.
-                if (a_justIfNoteUsed)
+                if (a_justIfNotUsed)
                 {
                     EfCallCenterOperationExclusions eoe = a_dbContext.DsCallCenterOperationExclusions.EmReadFirst(x => x.OperationExclusionID.Equals(a_ID));
                     if (eoe != null)
@@ -1042,8 +1021,7 @@ namespace CALBEREL.Atlas.TeamDesk.Database
                 throw new ArgumentNullException(nameof(a_dbContext));
             if (a_dbGlobalSetting == null)
                 throw new ArgumentNullException(nameof(a_dbGlobalSetting));
-            // SettingID is read but not checked; a setting is matched by ID and name together.
-            _ = a_dbGlobalSetting.SettingID;
+            // SettingID is not checked; a setting is matched by ID and name together.
             if (a_dbGlobalSetting.SettingName == null)
                 throw new ArgumentNullException(nameof(a_dbGlobalSetting.SettingName));
 

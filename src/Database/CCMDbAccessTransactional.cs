@@ -408,7 +408,7 @@ namespace CALBEREL.Atlas.TeamDesk.Database
       }
     }
 
-    public override void AddOrUpdateQueueAgent(CCMDbQueueAgent a_dbQueueUser, string a_changingUserName)
+    public override void AddOrUpdateQueueAgent(CCMDbQueueAgent a_dbQueueAgent, string a_changingUserName)
     {
       lock (m_lock)
       {
@@ -418,7 +418,7 @@ namespace CALBEREL.Atlas.TeamDesk.Database
         }
         using (CCMDbContext db = CreateTransactionalDbContext())
         {
-          AddOrUpdateQueueAgent(db, a_dbQueueUser, a_changingUserName);
+          AddOrUpdateQueueAgent(db, a_dbQueueAgent, a_changingUserName);
         }
       }
     }
@@ -604,7 +604,7 @@ namespace CALBEREL.Atlas.TeamDesk.Database
       }
     }
 
-    public override void RemoveOperationExclusion(Guid a_ID, bool a_justIfNoteUsed = false)
+    public override void RemoveOperationExclusion(Guid a_ID, bool a_justIfNotUsed = false)
     {
       lock (m_lock)
       {
@@ -614,7 +614,7 @@ namespace CALBEREL.Atlas.TeamDesk.Database
         }
         using (CCMDbContext db = CreateTransactionalDbContext())
         {
-          RemoveOperationExclusion(db, a_ID, a_justIfNoteUsed);
+          RemoveOperationExclusion(db, a_ID, a_justIfNotUsed);
         }
       }
     }

@@ -25,7 +25,7 @@ namespace CALBEREL.Atlas.EfDataModel
         /// <summary>
         /// Key part 1: id of the <see cref="EfOperationExclusions"/> row. Not a database FK: the
         /// exclusion may be removed while links still name it (RemoveOperationExclusion without
-        /// a_justIfNoteUsed).
+        /// a_justIfNotUsed).
         /// </summary>
         public Guid OperationExclusionID { get; set; }
 
