@@ -312,8 +312,8 @@ namespace CALBEREL.Atlas.TeamDesk.Configuration {
                                 result.TargetQueue != Guid.Empty) {
                                 bool targetQueueFound = false;
 
-                                foreach (var dieEntry in gateway.CallCenterDialInEntries) {
-                                    if (dieEntry.QueueID == result.TargetQueue) {
+                                foreach (var dialInEntry in gateway.CallCenterDialInEntries) {
+                                    if (dialInEntry.QueueID == result.TargetQueue) {
                                         targetQueueFound = true;
                                     }
                                 }

@@ -141,9 +141,9 @@ namespace CALBEREL.Atlas.TeamDesk.Database
             Description = "";
             // New records start with Start and End both equal to the current UTC time, not
             // MinValue. They are therefore stored as non-null values.
-            DateTime min = DateTime.UtcNow;
-            Start = min;
-            End = min;
+            DateTime now = DateTime.UtcNow;
+            Start = now;
+            End = now;
             Annual = false;
             Extensions = "";
             return true;

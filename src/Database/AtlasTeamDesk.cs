@@ -576,9 +576,6 @@ namespace CALBEREL.Atlas.TeamDesk.Database
             KPIAvailableAgent = src.KPIAvailableAgent;
             KPIQueueCaller = src.KPIQueueCaller;
             KPILongestWaitingCaller = src.KPILongestWaitingCaller;
-            MaxWaitTimeNoAgent = src.MaxWaitTimeNoAgent;
-            MaxWaitTime = src.MaxWaitTime;
-            MaxMissedCalls = src.MaxMissedCalls;
             AgentCallTimeout = src.AgentCallTimeout;
             AgentBusy = src.AgentBusy;
             AgentNoAnswer = src.AgentNoAnswer;

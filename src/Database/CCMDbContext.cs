@@ -47,8 +47,7 @@ namespace CALBEREL.Atlas.TeamDesk.Database
         public static CCMDbContext Create(ATDataConnection aDbConnection, bool aContextOwnsDbConnection = true)
         {
             // The static is read again under the lock, where Initialize may have just set it.
-            CCMDbContext locContext = CCMDbContext._context;
-            if (locContext != null)
+            if (CCMDbContext._context != null)
             {
                 return new CCMDbContext(aDbConnection, aContextOwnsDbConnection);
             }
@@ -72,8 +71,7 @@ namespace CALBEREL.Atlas.TeamDesk.Database
             {
                 return false;
             }
-            CCMDbContext locContext = CCMDbContext._context;
-            if (locContext != null)
+            if (CCMDbContext._context != null)
             {
                 // Fast path: once the parameterless context is stored, later calls skip the lock
                 // and the database entirely.

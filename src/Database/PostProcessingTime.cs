@@ -18,7 +18,7 @@ namespace CALBEREL.Atlas.TeamDesk.Database
 		/// <summary>
 		/// Values are seconds: 30, 60, 300 up to 3600.
 		/// </summary>
-		Seconds30	= 60 / 2,
+		Seconds30	= 30,
 		Minutes1	= 60,
 		Minutes5	= 60 * 5,
 		Minutes10	= 60 * 10,

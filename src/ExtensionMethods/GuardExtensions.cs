@@ -21,11 +21,10 @@ namespace CALBEREL.Atlas.TeamDesk.ExtensionMethods
         /// <param name="a_parameterName">Der Name des zu überprüfenden Parameters.</param>
         internal static void EmptyGuid(this IGuardClause a_guardClause, Guid a_id, string a_parameterName)
         {
-            var emptyGuid = Guid.Empty;
             // Guid.Empty is the only value rejected; any other GUID passes. An empty id is
             // reported as ArgumentNullException so callers see it like a missing argument,
             // although a Guid value itself can never be null.
-            if (emptyGuid.Equals(a_id)) throw new ArgumentNullException(a_parameterName);
+            if (Guid.Empty.Equals(a_id)) throw new ArgumentNullException(a_parameterName);
         }
 
         /// <summary>
