@@ -1395,13 +1395,15 @@ namespace CALBEREL.Atlas.TeamDesk
         {
             a_changeFlags |= ContainerChangeFlags.ContainerIsNewAny;
 
-            a_changeFlags = !a_configurationContainer.IsActiveCallCenter
-                ? a_changeFlags
-                : (a_changeFlags |= ContainerChangeFlags.ContainerIsNewCallCenter);
+            if (a_configurationContainer.IsActiveCallCenter)
+            {
+                a_changeFlags |= ContainerChangeFlags.ContainerIsNewCallCenter;
+            }
 
-            a_changeFlags = !a_configurationContainer.IsActiveAnalytics
-                ? a_changeFlags
-                : (a_changeFlags |= ContainerChangeFlags.ContainerIsNewAnalytics);
+            if (a_configurationContainer.IsActiveAnalytics)
+            {
+                a_changeFlags |= ContainerChangeFlags.ContainerIsNewAnalytics;
+            }
         }
 
         private void AlignChangeFlagsAndUsersLists(bool a_userWasChangedCallCenter, ref ContainerChangeFlags a_changeFlags,
@@ -1969,7 +1971,7 @@ namespace CALBEREL.Atlas.TeamDesk
         {
             bool dbQueueWasUpdated = false;
             // Exclusion sounds are still referenced by exclusions, so they are replaced with the
-            // default sound of DeDe instead of being unlinked.
+            // German default sound instead of being unlinked.
             if (a_dbSound.SoundUsage == SoundUsage.Exclusion)
             {
                 foreach (CCMDbOperationExclusion dbOperationExclusion in
@@ -2085,9 +2087,9 @@ namespace CALBEREL.Atlas.TeamDesk
                 IsActive = a_configurationForwarding.IsActive
             };
         }
-        private CCMDbQueueForwarding InitializeCCMDbQueueForwarding(CCConfigurationForwarding a_configurationForwarding, Guid a_id)
+        private CCMDbQueueForwarding InitializeCCMDbQueueForwarding(CCConfigurationForwarding a_configurationForwarding, Guid a_queueId)
         {
-            return new CCMDbQueueForwarding(a_configurationForwarding.ID, a_id)
+            return new CCMDbQueueForwarding(a_configurationForwarding.ID, a_queueId)
             {
                 IsActive = a_configurationForwarding.IsActive,
                 Order = a_configurationForwarding.Order,
@@ -2298,7 +2300,7 @@ namespace CALBEREL.Atlas.TeamDesk
         /// Removed queues are not reloaded because their rows no longer exist; a queue that maps to
         /// null is left out.
         /// </summary>
-        private void PopulateQueueChangeLogs(List<CCMDbQueue> a_queues, Dictionary<string, List<CCConfigurationQueue>> a_queueChangeLogs, string a_queueChange, string a_afterName, bool a_withReload = true)
+        private void PopulateQueueChangeLogs(List<CCMDbQueue> a_queues, Dictionary<string, List<CCConfigurationQueue>> a_queueChangeLogs, string a_queueChange, string a_containerName, bool a_withReload = true)
         {
             a_queues.ForEach(a_queue =>
             {
@@ -2306,7 +2308,7 @@ namespace CALBEREL.Atlas.TeamDesk
                 {
                     a_queue.ReloadFromDB();
                 }
-                CCConfigurationQueue configQueue = a_queue.CCMDbQueueToConfigurationQueue(a_afterName);
+                CCConfigurationQueue configQueue = a_queue.CCMDbQueueToConfigurationQueue(a_containerName);
                 if (configQueue != null)
                 {
                     a_queueChangeLogs[a_queueChange].Add(configQueue);
