@@ -55,16 +55,16 @@ namespace CALBEREL.Atlas.TeamDesk.License
                 {
                     EventCollectionTime = m_eventQueueUserCheckCollectionTime
                 };
-                m_eventQueueUserCheck.OnDequeueEvents += new ATEventQueue<ATGuid>.DequeueEventsDelegate(OnProcessQueueEventsUserCheck);
+                m_eventQueueUserCheck.OnDequeueEvents += OnProcessQueueEventsUserCheck;
                 m_eventQueueReload = new ATEventQueue<Guid>
                 {
                     EventCollectionTime = m_eventQueueReloadCollectionTime
                 };
-                m_eventQueueReload.OnDequeueEvents += new ATEventQueue<Guid>.DequeueEventsDelegate(OnProcessQueueEventsReload);
+                m_eventQueueReload.OnDequeueEvents += OnProcessQueueEventsReload;
             }
             catch (Exception ex)
             {
-                TeamDeskLicense.LOG_WARNING(ATLogEventType.EXCEPTION, $"TeamDeskLicenseManager", $"Exception: {ex.Message}");
+                TeamDeskLicense.LOG_WARNING(ATLogEventType.EXCEPTION, "TeamDeskLicenseManager", $"Exception: {ex.Message}");
             }
         }
 
@@ -137,7 +137,7 @@ namespace CALBEREL.Atlas.TeamDesk.License
             }
             catch (Exception ex)
             {
-                TeamDeskLicense.LOG_DEBUG($"TeamDeskLicenseManager.OnProcessQueueEventsUserCheck", $"Exception: {ex.Message}");
+                TeamDeskLicense.LOG_DEBUG("TeamDeskLicenseManager.OnProcessQueueEventsUserCheck", $"Exception: {ex.Message}");
             }
         }
 
@@ -153,9 +153,9 @@ namespace CALBEREL.Atlas.TeamDesk.License
                 // Only the number of distinct entries is used, for logging. The handler runs one
                 // reload per batch however many entries it holds, so a burst of reload requests
                 // costs one reload.
-                var users = new HashSet<Guid>(a_containers);
+                var containers = new HashSet<Guid>(a_containers);
                 TeamDeskLicense.LOG_DEBUG("TeamDeskLicenseManager.OnProcessQueueEventsReload",
-                    $"Calling 'ReloadAnalyticsLicenses'. Number of changed containers: {users.Count}");
+                    $"Calling 'ReloadAnalyticsLicenses'. Number of changed containers: {containers.Count}");
                 ReloadAnalyticsLicenses();
             }
             catch (Exception ex)
@@ -164,7 +164,7 @@ namespace CALBEREL.Atlas.TeamDesk.License
             }
         }
 
-        #endregion Methods start analytics license check
+        #endregion Methods OnProcessQueueEventsUserCheck and OnProcessQueueEventsReload
 
         public event EventHandler<ATTeamDeskOnCheckLicenseEventArgs> OnCheckLicense;
 
